@@ -2,14 +2,11 @@ using System;
 using System.ComponentModel;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using Eco.Gui;
 using Eco.Handles;
 using Eco.Ocl;
 using Eco.Persistence;
 using Eco.Services;
 using Eco.UmlCodeAttributes;
-using Eco.Xml;
-using Eco.Persistence.Service;
 using Eco.ObjectRepresentation;
 
 namespace AppCompleteGeneric

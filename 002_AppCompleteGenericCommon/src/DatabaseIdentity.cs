@@ -1,6 +1,4 @@
-using Eco.ServerSynch;
 using Eco.Persistency.Serialization;
-using Eco.Persistency.Storage;
 using System.Data.Common;
 
 namespace AppCompleteGenericCommon

@@ -1,11 +1,9 @@
 using System.Linq;
-using Eco.ServerSynch;
 using Eco.Persistency;
 using Eco.Persistency.Serialization;
 using Eco.ModelLayer;
 using Eco.Services;
 using AppCompleteGenericCommon;
-using Eco.Persistency.Storage;
 using System.Data.Common;
 
 namespace AppCompleteGenericCommon

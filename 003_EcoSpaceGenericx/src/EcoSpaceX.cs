@@ -21,7 +21,6 @@ using MDriven.Net.Http;
 using System.Threading;
 using Eco.ViewModel;
 using System.Security.Cryptography;
-using Eco.Application.Services.Impl;
 using Common = AppCompleteGenericCommon.Common;
 
 namespace EcoSpaceGenericx
@@ -409,11 +408,11 @@ namespace EcoSpaceGenericx
         {
             switch (dbid)
             {
-                case DatabaseIdentity.exampleOfADatabase2:
+                case DatabaseIdentity.A0:
                     return typeof(RunningModelEcoSpace_A0);
-                case DatabaseIdentity.exampleOfADatabase3:
+                case DatabaseIdentity.A1:
                     return typeof(RunningModelEcoSpace_A1);
-                case DatabaseIdentity.exampleOfADatabase4:
+                case DatabaseIdentity.A2:
                     return typeof(RunningModelEcoSpace_A2);
                 default:
                     return null;
@@ -425,13 +424,13 @@ namespace EcoSpaceGenericx
         public static DatabaseIdentity GetDBIdFromType(Type ecoSpaceType)
         {
             if (ecoSpaceType == typeof(RunningModelEcoSpace_A0))
-                return DatabaseIdentity.exampleOfADatabase2;
+                return DatabaseIdentity.A0;
             if (ecoSpaceType == typeof(RunningModelEcoSpace_A1))
-                return DatabaseIdentity.exampleOfADatabase3;
+                return DatabaseIdentity.A1;
             if (ecoSpaceType == typeof(RunningModelEcoSpace_A2))
-                return DatabaseIdentity.exampleOfADatabase4;
+                return DatabaseIdentity.A2;
             if (ecoSpaceType == typeof(AppCompleteGeneric.AppCompleteAdminEcoSpace))
-                return DatabaseIdentity.exampleOfADatabase1;
+                return DatabaseIdentity.Admin;
             throw new Exception("GetDBIdFromType " + ecoSpaceType.Name);
         }
 
