@@ -2,19 +2,14 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Eco.Handles;
-using Eco.Handle;
 using Eco.ViewModel.Runtime;
 using Eco.ViewModel.WPF;
 using Eco.ObjectRepresentation;
 using Eco.Subscription;
-using Eco.UmlParse;
 using Eco.WPF;
 using Eco.UmlRt;
-using Eco.UmlRt.UmlTaggedValues;
 using Eco.Actions.Runtime;
-using Eco.TransactionDialog;
 using Eco.Services;
-using Eco.Actions.TransactionExtensions;
 using System.Collections;
 using System.Collections.Specialized;
 using System.Runtime.InteropServices;
@@ -219,7 +214,7 @@ namespace WECPOFLogic {
             foreach (object o in cm) {
                 if (o is MenuItem) {
                     if ((o as MenuItem).Command is WecpofCommand) {
-                        (((o as MenuItem).Command as WecpofCommand).TearDown());
+                        ((o as MenuItem).Command as WecpofCommand).TearDown();
                         (o as MenuItem).Command = null;
                     }
                     if ((o as MenuItem).HasItems) {

@@ -9,7 +9,6 @@ using System.Xml.Linq;
 using System.Windows.Resources;
 using System.Windows.Input;
 using System.Security.Permissions;
-using Eco.Interfaces;
 
 namespace WECPOFLogic
 {

@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using Eco.Handles;
 using System.Threading;
-using Eco.Gui;
 
 using Eco.ViewModel.Runtime;
 using Eco.ObjectRepresentation;
@@ -16,7 +15,6 @@ using Eco.ObjectRepresentation;
 using System.Windows.Threading;
 using Eco.UmlRt;
 using System.Collections.ObjectModel;
-using Eco.Gui.DataGridHelpers;
 using Eco.Services;
 
 using Eco.WPF;

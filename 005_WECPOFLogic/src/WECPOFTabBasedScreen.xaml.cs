@@ -10,7 +10,6 @@ using Eco.ViewModel.WPF;
 using Eco.Handles;
 using Eco.ObjectRepresentation;
 using Eco.Services;
-using Eco.Interfaces;
 
 namespace WECPOFLogic {
 	/// <summary>

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Linq.Expressions;
 using Eco.WPF;
 using System.Windows.Controls;
-using Eco.Interfaces;
 
 
 namespace WECPOFLogic

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Eco.ObjectRepresentation;
 using Eco.Services;
-using Eco.Delegators;
 using Eco.WPF;
 
 namespace WECPOFLogic {

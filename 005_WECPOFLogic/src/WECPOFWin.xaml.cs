@@ -6,19 +6,15 @@ using Eco.ViewModel.Runtime;
 using Eco.UmlRt;
 using Eco.ObjectRepresentation;
 using Eco.Handles;
-using Eco.Expressions;
 using Eco.Services;
 using Eco.WPF;
 using Eco.Actions;
 using Eco.ViewModel;
-using Eco.ViewModel.Instances;
 using Eco.Actions.Runtime;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
-using Eco.LinqExtender;
-using Eco.Actions.Vmi;
 
 namespace WECPOFLogic
 {		

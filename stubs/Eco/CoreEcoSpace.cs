@@ -19,6 +19,8 @@ namespace Eco.Handles
         internal HashSet<ModelObject> New = new HashSet<ModelObject>();
         internal Dictionary<Guid, ObjectList> ContextDirty = new Dictionary<Guid, ObjectList>();
         internal Guid? CurrentContext;
+        internal List<Subscription.ISubscriber> DirtyListSubscribers = new List<Subscription.ISubscriber>();
+        internal Dictionary<string, ObjectList> LoadedByClass = new Dictionary<string, ObjectList>();
         bool _loading;
         bool _active;
 
@@ -36,6 +38,7 @@ namespace Eco.Handles
             RegisterEcoService<IVariableFactoryService>(new Services.Impl.VariableFactoryServiceImpl(null));
             RegisterEcoService<IAsyncSupportService>(new AsyncSupportService());
             RegisterEcoService<ITypeSystemService>(this);
+            RegisterEcoService<IBusinessDeleteService>(new BusinessDeleteService());
         }
 
         public static void RegisterEcoSpaceType(Type ecoSpaceType)
@@ -84,6 +87,7 @@ namespace Eco.Handles
                     if (Dirty.Count > 0 && !AllowDeactivateDirty)
                         throw new InvalidOperationException("Cannot deactivate an EcoSpace with dirty objects");
                     Extent.Clear();
+                    LoadedByClass.Clear();
                     Dirty.Clear();
                     New.Clear();
                     ContextDirty.Clear();
@@ -100,6 +104,7 @@ namespace Eco.Handles
                 Dirty.Add(o);
             if (CurrentContext.HasValue && !ContextDirty[CurrentContext.Value].Contains(o))
                 ContextDirty[CurrentContext.Value].Add(o);
+            NotifyDirtyListSubscribers();
         }
 
         internal void MarkClean(ModelObject o)
@@ -108,6 +113,24 @@ namespace Eco.Handles
             New.Remove(o);
             foreach (ObjectList l in ContextDirty.Values)
                 l.Remove(o);
+            NotifyDirtyListSubscribers();
+        }
+
+        void NotifyDirtyListSubscribers()
+        {
+            Subscription.ISubscriber[] subscribers = DirtyListSubscribers.ToArray();
+            DirtyListSubscribers.Clear();
+            foreach (Subscription.ISubscriber s in subscribers)
+                s.Receive(this, EventArgs.Empty);
+        }
+
+        /// <summary>Adds the object to the extent and to the live list of loaded instances of its class.</summary>
+        internal void AddToExtent(ModelObject o)
+        {
+            Extent.Add(o);
+            ObjectList loaded;
+            if (o.UmlClass != null && LoadedByClass.TryGetValue(o.UmlClass.Name, out loaded))
+                loaded.AddAndNotify(o);
         }
 
         internal void Save(IEnumerable<ModelObject> objects)
@@ -133,7 +156,7 @@ namespace Eco.Handles
                     o = (ModelObject)FormatterServices.GetUninitializedObject(r.Type);
                     o.Space = this;
                     o.Id = r.Id;
-                    Extent.Add(o);
+                    AddToExtent(o);
                 }
                 else if (only == null && Dirty.Contains(o))
                     continue;
@@ -215,9 +238,13 @@ namespace Eco.Handles
 
         public IEnumerable<T> AllInstances<T>() where T : class { return _space.Extent.OfType<T>().ToList(); }
 
+        /// <summary>A live list: objects of the class that join the extent later are added to it.</summary>
         public IObjectList AllLoadedInstances(string className)
         {
-            return new ObjectList(_space.Extent.Where(o => o.UmlClass != null && o.UmlClass.Name == className));
+            ObjectList l;
+            if (!_space.LoadedByClass.TryGetValue(className, out l))
+                _space.LoadedByClass.Add(className, l = new ObjectList(_space.Extent.Where(o => o.UmlClass != null && o.UmlClass.Name == className)));
+            return l;
         }
 
         public bool IsNew(IObject obj) { return _space.New.Contains(obj as ModelObject); }

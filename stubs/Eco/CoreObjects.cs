@@ -86,7 +86,7 @@ namespace Eco.ObjectRepresentation
         protected ModelObject(IEcoServiceProvider serviceProvider)
         {
             Space = (EcoSpace)serviceProvider;
-            Space.Extent.Add(this);
+            Space.AddToExtent(this);
             Space.New.Add(this);
             Space.MarkDirty(this);
         }
