@@ -81,7 +81,6 @@ namespace Eco.ObjectRepresentation
     {
         internal EcoSpace Space;
         internal Guid Id = Guid.NewGuid();
-        internal bool IsDeleted;
 
         protected ModelObject(IEcoServiceProvider serviceProvider)
         {
@@ -106,7 +105,8 @@ namespace Eco.ObjectRepresentation
         public IClassifier UmlType { get { return UmlClass; } }
         public IClass UmlClass { get { return ((EcoTypeSystem)Space.TypeSystem).ClassFor(GetType()); } }
         public string DefaultStringRepresentation { get { return ToString(); } }
-        public bool Deleted { get { return IsDeleted; } }
+        /// <summary>No object is deleted here: the stand-in has no delete.</summary>
+        public bool Deleted { get { return false; } }
         public IObject AsIObject() { return this; }
 
         internal static IEnumerable<System.Reflection.PropertyInfo> PersistentProperties(Type t)
