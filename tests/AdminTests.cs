@@ -46,7 +46,7 @@ namespace AppComplete.Tests
             Assert.Equal("AppCompleteGeneric.AppCompleteGenericPMPWCF_nossl", nossl.EndpointConfigurationName);
 
             Assert.Equal("local:" + AppCompleteAdminEcoSpace.GetTheLocalGeneratedPWD(), ConnectAndReadCredentials(nossl));
-            Assert.StartsWith("BasicHttps", ConnectBinding(ssl));
+            Assert.StartsWith("BasicHttps", Connect(ssl, f => f.Endpoint.Binding.GetType().Name));
             AppCompleteAdminEcoSpace.SetUserCredentials("anna", "secret");
             try
             {
@@ -58,14 +58,11 @@ namespace AppComplete.Tests
             }
         }
 
-        static string ConnectAndReadCredentials(PersistenceMapperWCFClient client)
+        /// <summary>Connects the client through an admin EcoSpace and gives what the factory it created reads.</summary>
+        static string Connect(PersistenceMapperWCFClient client, Func<System.ServiceModel.ChannelFactory, string> read)
         {
             string result = null;
-            client.WCFFactoryCreated += (s, e) =>
-            {
-                ClientCredentials cc = e.Factory.Endpoint.Behaviors.Find<ClientCredentials>();
-                result = cc.UserName.UserName + ":" + cc.UserName.Password;
-            };
+            client.WCFFactoryCreated += (s, e) => result = read(e.Factory);
             AppCompleteAdminEcoSpace es = new AppCompleteAdminEcoSpace();
             es.SetPMapperForValidation(client);
             es.Active = true;
@@ -73,15 +70,13 @@ namespace AppComplete.Tests
             return result;
         }
 
-        static string ConnectBinding(PersistenceMapperWCFClient client)
+        static string ConnectAndReadCredentials(PersistenceMapperWCFClient client)
         {
-            string result = null;
-            client.WCFFactoryCreated += (s, e) => result = e.Factory.Endpoint.Binding.GetType().Name;
-            AppCompleteAdminEcoSpace es = new AppCompleteAdminEcoSpace();
-            es.SetPMapperForValidation(client);
-            es.Active = true;
-            es.Refresh();
-            return result;
+            return Connect(client, f =>
+            {
+                ClientCredentials cc = f.Endpoint.Behaviors.Find<ClientCredentials>();
+                return cc.UserName.UserName + ":" + cc.UserName.Password;
+            });
         }
 
         [Fact]

@@ -40,25 +40,18 @@ namespace AppComplete.Tests
         [Fact]
         public void EveryLoggingFormReachesTheHook()
         {
-            List<LoggingEventArgs> seen = new List<LoggingEventArgs>();
-            EventHandler<LoggingEventArgs> hook = (s, e) => seen.Add(e);
-            Common.LoggingHook += hook;
-            try
+            Exception x = new InvalidOperationException("boom");
+            List<LoggingEventArgs> seen = TestServer.CaptureLog(() =>
             {
-                Exception x = new InvalidOperationException("boom");
                 Common.CentralLogging("text");
                 Common.CentralLogging(x);
                 Common.CentralLogging("intro", x);
                 Common.CentralLogging("dbg", null, true);
                 Common.DebugInfo("info");
-                Assert.Equal(new[] { "text", "InvalidOperationException boom", "intro", "dbg", "info" }, seen.ConvertAll(e => e.Intro));
-                Assert.Same(x, seen[1].E);
-                Assert.True(seen[3].Debug);
-            }
-            finally
-            {
-                Common.LoggingHook -= hook;
-            }
+            });
+            Assert.Equal(new[] { "text", "InvalidOperationException boom", "intro", "dbg", "info" }, seen.ConvertAll(e => e.Intro));
+            Assert.Same(x, seen[1].E);
+            Assert.True(seen[3].Debug);
             Common.RememberThisError("disk full");
             Assert.EndsWith(" disk full", Common.GetRememberdErros()[Common.GetRememberdErros().Count - 1]);
         }

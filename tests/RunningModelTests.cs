@@ -57,20 +57,20 @@ namespace AppComplete.Tests
         [Fact]
         public void HistorySlotVersionsEveryClass()
         {
-            List<string> log = new List<string>();
-            EventHandler<LoggingEventArgs> hook = (s, e) => log.Add(e.Intro);
             AppSlotSettings.GetAppSlotSettings(DatabaseIdentity.A1).ServerMode = ServerMode.ModeAHistory;
             string v = TestServer.Publish(DatabaseIdentity.A1, TestServer.Model("Invoice"));
-            Common.LoggingHook += hook;
+            List<string> log;
             try
             {
-                RunningModelEcoSpaceBase es = RunningModelEcoSpaceBase.Borrow(v, TestServer.Model("Invoice"), DatabaseIdentity.A1);
-                Assert.IsType<RunningModelEcoSpace_A1>(es);
-                RunningModelEcoSpaceBase.ReturnEcoSpace(es);
+                log = TestServer.CaptureLog(() =>
+                {
+                    RunningModelEcoSpaceBase es = RunningModelEcoSpaceBase.Borrow(v, TestServer.Model("Invoice"), DatabaseIdentity.A1);
+                    Assert.IsType<RunningModelEcoSpace_A1>(es);
+                    RunningModelEcoSpaceBase.ReturnEcoSpace(es);
+                }).ConvertAll(e => e.Intro);
             }
             finally
             {
-                Common.LoggingHook -= hook;
                 AppSlotSettings.GetAppSlotSettings(DatabaseIdentity.A1).ServerMode = ServerMode.ModeA;
             }
             Assert.Contains("VERSIONED SET ON Person", log);
@@ -180,23 +180,16 @@ namespace AppComplete.Tests
         [Fact]
         public void NonUISeparatorLogsAndAnswersNo()
         {
-            List<LoggingEventArgs> log = new List<LoggingEventArgs>();
-            EventHandler<LoggingEventArgs> hook = (s, e) => log.Add(e);
-            Common.LoggingHook += hook;
-            try
+            UISeparatorImp sep = new UISeparatorImp();
+            List<LoggingEventArgs> log = TestServer.CaptureLog(() =>
             {
-                UISeparatorImp sep = new UISeparatorImp();
                 Assert.Equal(DialogResult.No, sep.MessageBoxShow("Save?", "Title", MessageBoxButtons.YesNo, MessageBoxIcon.Question));
                 sep.MessageBoxShow("plain");
                 sep.ExceptionDialogShow(new ArgumentException("bad"));
                 sep.ModlrSettingsSetSettingAppWide("key", "value");
                 Assert.Equal("", sep.ModlrSettingsGetSetting("key"));
-                Assert.Equal(new[] { "Save?", "plain", "ArgumentException bad" }, log.Select(e => e.Intro));
-            }
-            finally
-            {
-                Common.LoggingHook -= hook;
-            }
+            });
+            Assert.Equal(new[] { "Save?", "plain", "ArgumentException bad" }, log.Select(e => e.Intro));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using AppCompleteGeneric;
 using AppCompleteGenericCommon;
@@ -28,6 +29,23 @@ namespace AppComplete.Tests
             admin.UpdateDatabase();
             AppCompleteAdminEcoSpace.BorrowedReturn(admin);
             return app.GetCurrentCheckSumstring();
+        }
+
+        /// <summary>What reaches Common's LoggingHook while the action runs.</summary>
+        public static List<LoggingEventArgs> CaptureLog(Action action)
+        {
+            List<LoggingEventArgs> log = new List<LoggingEventArgs>();
+            EventHandler<LoggingEventArgs> hook = (s, e) => log.Add(e);
+            Common.LoggingHook += hook;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Common.LoggingHook -= hook;
+            }
+            return log;
         }
     }
 }

@@ -54,7 +54,7 @@ namespace Eco.Handles
                 .Where(f => f.Name.StartsWith("IncludeEcoPackage_")).Select(f => f.FieldType);
             IEnumerable<EcoClass> classes = packages.SelectMany(p => p.Assembly.GetTypes()
                 .Where(t => t.Namespace == p.Namespace && t.IsSubclassOf(typeof(ModelObject)) && !t.IsAbstract))
-                .Select(t => new EcoClass(t.Name, t, new TaggedValues()));
+                .Select(t => new EcoClass(t.Name, t));
             return new TypeSystemService(new EcoTypeSystem(classes));
         }
 
@@ -215,10 +215,12 @@ namespace Eco.Handles
         public void DiscardChanges(IEcoObject obj)
         {
             ModelObject o = (ModelObject)obj.AsIObject();
-            if (_space.New.Contains(o))
-                _space.Extent.Remove(o);
+            bool isNew = _space.New.Contains(o);
             _space.MarkClean(o);
-            _space.Load(o.Id);
+            if (isNew)
+                _space.Extent.Remove(o);
+            else
+                _space.Load(o.Id);
         }
 
         public IObjectList AllDirtyObjects() { return new ObjectList(_space.Dirty); }

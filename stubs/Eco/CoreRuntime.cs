@@ -28,10 +28,10 @@ namespace Eco.Modlr.ModelEditor.Logic
 {
     public static partial class ModlrRunStuff
     {
-        /// <summary>Builds the type system of the model layer's classes, with their tagged values.</summary>
+        /// <summary>Builds the type system of the model layer's classes.</summary>
         public static IEcoTypeSystem PrototypeRunGetNewEcoTypeSystem(EcoModelLayerSpace_WithDiagrams ems, string pathForTempAss, StringBuilder errors, ref bool haserrors, out ITypeSystemService tss)
         {
-            EcoTypeSystem ets = new EcoTypeSystem(ems.Classes.Select(c => new EcoClass(c.Name, null, c.TaggedValues)));
+            EcoTypeSystem ets = new EcoTypeSystem(ems.Classes.Select(c => new EcoClass(c.Name, null)));
             tss = new TypeSystemService(ets);
             return ets;
         }

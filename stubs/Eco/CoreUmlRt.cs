@@ -67,18 +67,16 @@ namespace Eco.UmlRt
         public static readonly TaggedValueDefinition Versioned = new TaggedValueDefinition("Eco.Versioned");
     }
 
-    /// <summary>A class of the type system: a name, its tagged values and, for generated code, its CLR type.</summary>
+    /// <summary>A class of the type system: a name and, for generated code, its CLR type.</summary>
     public partial class EcoClass : IClass
     {
-        public EcoClass(string name, Type objectType, TaggedValues taggedValues)
+        public EcoClass(string name, Type objectType)
         {
             Name = name;
             ObjectType = objectType;
-            TaggedValues = taggedValues;
         }
         public string Name { get; private set; }
         public Type ObjectType { get; private set; }
-        public ITaggedValues TaggedValues { get; private set; }
     }
 
     public partial class EcoTypeSystem : IEcoTypeSystem
