@@ -86,11 +86,13 @@ namespace AppCompleteGenericCommon
         public static TypeDictionary LoadTypeDictionary()
         {
             TypeDictionary TD = new TypeDictionary();
-            StreamReader sr = new StreamReader(typeof(Common).Assembly.GetManifestResourceStream("AppCompleteGenericCommon.EcoDataTypes.xml"));
-            TypeDictionaryReader reader = new TypeDictionaryReader();
-            XmlDocument doc = new XmlDocument();
-            doc.Load(sr);
-            reader.ReadXml(doc, TD);
+            using (StreamReader sr = new StreamReader(typeof(Common).Assembly.GetManifestResourceStream("AppCompleteGenericCommon.EcoDataTypes.xml")))
+            {
+                TypeDictionaryReader reader = new TypeDictionaryReader();
+                XmlDocument doc = new XmlDocument();
+                doc.Load(sr);
+                reader.ReadXml(doc, TD);
+            }
             return TD;
         }
 
