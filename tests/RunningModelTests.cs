@@ -52,6 +52,12 @@ namespace AppComplete.Tests
             Assert.NotSame(first, third);
             Assert.Equal(freeWithFirst, RunningModelEcoSpaceBase.FreeEcoSpaceCount);
             RunningModelEcoSpaceBase.ReturnEcoSpace(third);
+
+            string cargo = TestServer.Publish(DatabaseIdentity.A0, TestServer.Model("Cargo"));
+            TestServer.Publish(DatabaseIdentity.A0, TestServer.Model());
+            RunningModelEcoSpaceBase older = RunningModelEcoSpaceBase.Borrow(cargo, TestServer.Model("Cargo"), DatabaseIdentity.A0);
+            Assert.Contains("Cargo", ((EcoTypeSystem)older.GetEcoService<ITypeSystemService>().TypeSystem).Classes.Select(c => c.Name));
+            RunningModelEcoSpaceBase.ReturnEcoSpace(older);
         }
 
         [Fact]

@@ -212,17 +212,29 @@ namespace EcoSpaceGenericx
             LookupETSandTSS(typestring, checksumstring, out ets2, out tss);
             if (ets2 == null)
             {
-                ets2 = EnsureETSandTSSForAX(typestring, out tss);
+                if (ets != null)
+                    UpdateETSandTSS(typestring, checksumstring, ets, new TypeSystemServiceImpl(typestring, ets));
+                else
+                    ets2 = EnsureETSandTSSForAX(typestring, out tss);
             }
         }
         public static string GetTypestringFromTypeSystem(IEcoTypeSystem ts)
         {
-            foreach (var de in _etsDict)
+            bool lockTaken = false;
+            try
             {
-                if (de.Value == ts)
-                    return de.Key;
+                Monitor.Enter(_etsDict, ref lockTaken);
+                foreach (var de in _etsDict)
+                {
+                    if (de.Value == ts)
+                        return de.Key;
+                }
+                return "";
             }
-            return "";
+            finally
+            {
+                if (lockTaken) Monitor.Exit(_etsDict);
+            }
         }
 
         protected static Eco.Services.ITypeSystemService GetTypeSystemServiceTypeString(string typestring)
@@ -472,35 +484,43 @@ namespace EcoSpaceGenericx
             IEcoTypeSystem ets = null;
             tss = null;
             AppCompleteAdminEcoSpace acadminspace = new AppCompleteAdminEcoSpace();
-            acadminspace.Active = true;
-            acadminspace.Refresh();
-            ACApplication.EnsureApp(acadminspace, Common.GetDatabaseIdFromString(dbidentity));
-            var acapps = acadminspace.GetEcoService<IExtentService>().AllInstances<ACApplication>();
-
-            string pathForTempAss = Common.DirectoryForTempAss();
-
-
-            var acapp = acapps.Where(x => x.DatabaseIdentity == dbidentity).Select(x => x).First();
-
-
-
-            if (acapp != null && acapp.State == ACApplication.Eco_StateMachineConsts.Started.Name && acapp.CurrentVersion != null)
+            try
             {
+                acadminspace.Active = true;
+                acadminspace.Refresh();
+                ACApplication.EnsureApp(acadminspace, Common.GetDatabaseIdFromString(dbidentity));
+                var acapps = acadminspace.GetEcoService<IExtentService>().AllInstances<ACApplication>();
 
-                var ml = GetModelLayerForACApplicationVersion(acapp.CurrentVersion.ModlrFile, pathForTempAss, acapp.ServerMode);
-                StringBuilder errors = new StringBuilder();
-                bool haserrors = false;
+                string pathForTempAss = Common.DirectoryForTempAss();
 
-                LookupETSandTSS(dbidentity, acapp.GetCurrentCheckSumstring(), out ets, out tss);
-                if (ets != null)
-                    return ets;
 
-                ets = Eco.Modlr.ModelEditor.Logic.ModlrRunStuff.PrototypeRunGetNewEcoTypeSystem(ml, pathForTempAss, errors, ref haserrors, out tss);
-                if (haserrors) return null;
-                UpdateETSandTSS(dbidentity, acapp.GetCurrentCheckSumstring(), ets, tss);
+                var acapp = acapps.Where(x => x.DatabaseIdentity == dbidentity).Select(x => x).First();
 
+
+
+                if (acapp != null && acapp.State == ACApplication.Eco_StateMachineConsts.Started.Name && acapp.CurrentVersion != null)
+                {
+
+                    var ml = GetModelLayerForACApplicationVersion(acapp.CurrentVersion.ModlrFile, pathForTempAss, acapp.ServerMode);
+                    StringBuilder errors = new StringBuilder();
+                    bool haserrors = false;
+
+                    LookupETSandTSS(dbidentity, acapp.GetCurrentCheckSumstring(), out ets, out tss);
+                    if (ets != null)
+                        return ets;
+
+                    ets = Eco.Modlr.ModelEditor.Logic.ModlrRunStuff.PrototypeRunGetNewEcoTypeSystem(ml, pathForTempAss, errors, ref haserrors, out tss);
+                    if (haserrors) return null;
+                    UpdateETSandTSS(dbidentity, acapp.GetCurrentCheckSumstring(), ets, tss);
+
+                }
+                return ets;
             }
-            return ets;
+            finally
+            {
+                acadminspace.AllowDeactivateDirty = true;
+                acadminspace.Dispose();
+            }
 
         }
 
