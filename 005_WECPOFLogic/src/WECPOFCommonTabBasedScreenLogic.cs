@@ -137,14 +137,16 @@ namespace WECPOFLogic {
                                     if (c != null) {
                                         ContextMenu cm = c.ContextMenu;
                                         c.ContextMenuOpening += new System.Windows.Controls.ContextMenuEventHandler(c_ContextMenuOpening);
-                                        _spawnedMenus.Add(cm, vcol.ColumnForPickList.DetailAssociation);
+                                        if (cm != null)
+                                            _spawnedMenus.Add(cm, vcol.ColumnForPickList.DetailAssociation);
                                         if (c is ComboBox)
                                             ((c as ComboBox)).SelectionChanged += new SelectionChangedEventHandler(WECPOFTabBasedScreen_SelectionChanged);
                                     }
                                 }
                             }
-                            _winEnv.MenuHandling.ContextMenuPopulateBasedOnViewModelClass(vc, _WECPOFTabBasedScreen, null);
                         }
+                        if (_winEnv.MenuHandling != null)
+                            _winEnv.MenuHandling.ContextMenuPopulateBasedOnViewModelClass(vc, _WECPOFTabBasedScreen, null);
                     }
                 }
             }
@@ -362,6 +364,8 @@ namespace WECPOFLogic {
         void c_ContextMenuOpening(object sender, System.Windows.Controls.ContextMenuEventArgs e) {
             // Fixate menu and viewmodelclass. The only problem here is that this will not work well with user specified dynamic menus...
             ContextMenu menu = (sender as Control).ContextMenu;
+            if (menu == null || !_spawnedMenus.ContainsKey(menu))
+                return;
             TearDownMenu(menu.Items);
             ViewModelClass viewModelClass = _spawnedMenus[menu];
             IEcoObject target = _winEnv.MenuHandling.GetTargetObjectForAction(viewModelClass);
@@ -499,7 +503,8 @@ namespace WECPOFLogic {
 
             if (control != null) {
                 focusedMenu = control.ContextMenu;
-                focusedViewModelClass = _spawnedMenus[focusedMenu];
+                if (focusedMenu != null)
+                    _spawnedMenus.TryGetValue(focusedMenu, out focusedViewModelClass);
             }
 
             foreach (ViewModelClass vc in _viewModelClassesThatAlwaysShouldShowCommands) {
@@ -864,11 +869,11 @@ namespace WECPOFLogic {
                 bool vmcactionenabled = _winEnv.MenuHandling.EnableAction(aa, e.ViewModelColumn.ViewModelClass, out suggestVis);
                 if (vmcactionenabled) {
                     if (e.ViewModelColumn.ViewModelClass.FunctionToFindCurrent != null) {
-                        if (!_currentlyExecutingPeriodicActions.Contains(aa)) {
+                        if (_currentlyExecutingPeriodicActions.TryAdd(aa, true)) {
                             (_winEnv as WECPOFTabBased).StartBusyAninmation();
                             _winEnv.MenuHandling.ExecuteAction(e.ViewModelColumn.ViewModelClass.FunctionToFindCurrent(e.ViewModelColumn.ViewModelClass) as IEcoObject, aa, _es, e.ViewModelColumn.ViewModel, _winEnv);
                             EcoServiceHelper.GetAsyncSupportService(_es).PerformTaskAsync(() => {
-                                _currentlyExecutingPeriodicActions.Remove(aa);
+                                _currentlyExecutingPeriodicActions.TryRemove(aa, out _);
                             });
                             (_winEnv as WECPOFTabBased).BusyAninmationConsiderStop();
                         }
@@ -876,7 +881,7 @@ namespace WECPOFLogic {
                 }
             }
         }
-        private List<AbstractActionRuntime> _currentlyExecutingPeriodicActions = new List<AbstractActionRuntime>();
+        private System.Collections.Concurrent.ConcurrentDictionary<AbstractActionRuntime, bool> _currentlyExecutingPeriodicActions = new System.Collections.Concurrent.ConcurrentDictionary<AbstractActionRuntime, bool>();
         public bool IsSeeker {
             get;
             private set;

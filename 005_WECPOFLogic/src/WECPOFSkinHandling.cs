@@ -74,7 +74,8 @@ namespace WECPOFLogic
                 }
                 catch
                 {
-                    _skinDictionaries.TryGetValue(skinname, out lNewSkin);
+                    if (!_skinDictionaries.TryGetValue(skinname, out lNewSkin))
+                        return;
                 }
 
             }
@@ -179,8 +180,9 @@ namespace WECPOFLogic
             try
             {
                 StreamResourceInfo sri = Application.GetRemoteStream(new Uri("pack://siteoforigin:,,,/Styles.xml", UriKind.Absolute));
-                StreamReader sr = new StreamReader(sri.Stream);
-                XDocument xdoc = XDocument.Load(sr);
+                XDocument xdoc;
+                using (StreamReader sr = new StreamReader(sri.Stream))
+                    xdoc = XDocument.Load(sr);
                 if (xdoc != null && xdoc.Root != null)
                 {
                     foreach (XElement xe in xdoc.Root.Elements())

@@ -331,6 +331,7 @@ namespace WECPOFLogic {
 			b.Child = sp;
 			p.Child = b;
 			ContentGrid.Children.Add(p);
+			p.Closed += new EventHandler(p_Closed);
 			p.IsOpen = true;
 			p.IsEnabled = true;
 			sp.Children.Add(new TextBlock() { Foreground = new SolidColorBrush(Colors.Black), Text = String.Format("The Search returned more than {0} rows\r\nDo you want to see more rows?", e.CurrentLimit), Margin = new Thickness(8) });
@@ -338,6 +339,10 @@ namespace WECPOFLogic {
 			bu.Click += new RoutedEventHandler(b1_Click);
 			sp.Children.Add(bu);
 			bu.Tag = p;
+		}
+
+		private void p_Closed(object sender, EventArgs e) {
+			ContentGrid.Children.Remove(sender as Popup);
 		}
 
 		private void b1_Click(object sender, RoutedEventArgs e) {

@@ -88,14 +88,14 @@ namespace WECPOFLogic {
                     SwitchContent(x, null);
                     return;
                 }
-                IWECPOFWin adrComp = (from adr3 in _screensPerTabStack[x] select adr3).Last();
+                IWECPOFWin adrComp = _screensPerTabStack[x][_screensPerTabCursor[x]];
                 if (adrComp is WECPOFTabBasedScreen && (adrComp as WECPOFTabBasedScreen).IsClosing())
                     return;
                 if (adrComp is WECPOFTabBasedScreen)
                     (adrComp as WECPOFTabBasedScreen).WinEnv.WorkTrailInfo_Close((adrComp as WECPOFTabBasedScreen).ViewModelUC.ViewModelName);
                 IWECPOFWin adrComp2 = null;
                 if (_screensPerTabStack[x].Count > 1) {
-                    adrComp2 = _screensPerTabStack[x][_screensPerTabStack[x].Count - 2];
+                    adrComp2 = _screensPerTabStack[x][_screensPerTabCursor[x] > 0 ? _screensPerTabCursor[x] - 1 : 1];
                 }
                 if (adrComp2 != null && handOverDirtiesToNewWindow) {
                     MoveDirtiesFromTo(adrComp, adrComp2);
@@ -361,11 +361,13 @@ namespace WECPOFLogic {
         }
         public void NavigateGetSuggestedButtonState(out int currentposition, out int currentstackdepth) {
             var SelectedTab = tabControl1.SelectedItem as TabItem;
-            currentposition = _screensPerTabCursor[SelectedTab];
-            currentstackdepth = _screensPerTabStack[SelectedTab].Count();
+            currentposition = SelectedTab == null ? -1 : _screensPerTabCursor[SelectedTab];
+            currentstackdepth = SelectedTab == null ? 0 : _screensPerTabStack[SelectedTab].Count();
         }
         public void NavigateForwardUserAction() {
             var SelectedTab = tabControl1.SelectedItem as TabItem;
+            if (SelectedTab == null)
+                return;
             int currentCursorPos = _screensPerTabCursor[SelectedTab];
             int newcursorpos = currentCursorPos + 1;
             if (newcursorpos >= 0 && newcursorpos < _screensPerTabStack[SelectedTab].Count()) {

@@ -129,8 +129,9 @@ namespace WECPOFLogic
                                         gridControl.ContextMenuOpening += new ContextMenuEventHandler(ContextMenu_ContextMenuOpening);
                                     }
                                 }
-                            _winEnv.MenuHandling.ContextMenuPopulateBasedOnViewModelClass(viewModelClass, this, null);
                         }
+                        if (_winEnv.MenuHandling != null)
+                            _winEnv.MenuHandling.ContextMenuPopulateBasedOnViewModelClass(viewModelClass, this, null);
                     }
                 }
             }
@@ -143,6 +144,8 @@ namespace WECPOFLogic
 
         void ContextMenu_ContextMenuOpening(object sender, ContextMenuEventArgs e)
         {
+            if (_winEnv.MenuHandling == null)
+                return;
             ContextMenu menu = (sender as Control).ContextMenu;
             menu.Items.Clear();
             ViewModelClass vmc = _spawnedMenus[menu];
@@ -290,6 +293,8 @@ namespace WECPOFLogic
 
         private void RootObjectMenu_Click(object sender, RoutedEventArgs e)
         {
+            if (!_spawnedMenus.ContainsKey(RootObjectMenu.ContextMenu))
+                return;
             ContextMenu_ContextMenuOpening(RootObjectMenu, null);
             RootObjectMenu.ContextMenu.StaysOpen = true;
             RootObjectMenu.ContextMenu.PlacementTarget = RootObjectMenu;

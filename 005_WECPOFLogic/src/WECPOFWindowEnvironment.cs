@@ -55,8 +55,8 @@ namespace WECPOFLogic {
 				if (IsLeftButtonPressed(e)) {
 					Point newMouseDownPos = e.GetPosition(sender as FrameworkElement);
 					if (_resize) {
-						_currentlyMovedWin.Width = _currentlyMovedWinWidth - (_mouseDownPos.X - newMouseDownPos.X);
-						_currentlyMovedWin.Height = _currentlyMovedWinHeight - (_mouseDownPos.Y - newMouseDownPos.Y);
+						_currentlyMovedWin.Width = Math.Max(0, _currentlyMovedWinWidth - (_mouseDownPos.X - newMouseDownPos.X));
+						_currentlyMovedWin.Height = Math.Max(0, _currentlyMovedWinHeight - (_mouseDownPos.Y - newMouseDownPos.Y));
 					} else {
 						if (_mouseDownPos.Y < 30) {
 							if (!(_currentlyMovedWin.RenderTransform is TranslateTransform)) {

@@ -44,7 +44,7 @@ namespace WECPOFLogic
         /// <summary>
         /// Returns null when there is no action. Otherwise it returns the command Text, a space and
         /// the matching hint, so Text Save with the enabled hint stores changes gives Save stores
-        /// changes.
+        /// changes. Without a hint it returns the Text alone.
         /// </summary>
         public object GetHintText(bool enable)
         {
@@ -57,7 +57,7 @@ namespace WECPOFLogic
             else
                 res = Text +" "+ AbstractAction.HintWhenDisabled;
 
-            if (res == "") return Text;
+            if (res == Text + " ") return Text;
 
             return res;       
         }

@@ -42,8 +42,9 @@ namespace Eco.Report
             {
                 if (res.Contains("." + name + ".report"))
                 {
-                    StreamReader sr = new StreamReader(a.GetManifestResourceStream(res));
-                    XDocument xd = XDocument.Load(sr);                   
+                    XDocument xd;
+                    using (StreamReader sr = new StreamReader(a.GetManifestResourceStream(res)))
+                        xd = XDocument.Load(sr);
                     XElement xe = xd.Element("Report");
                     if (xe!=null && xe.Attribute("Name")!=null &&  xe.Attribute("Name").Value==name)
                     {
@@ -247,7 +248,7 @@ namespace Eco.Report
                     foreach (XElement subgroup in repgroup.Element("SubGroups").Elements("ReportGroup"))
                     {
                         ListContent subgroupElement = DoOneReportGroup(result, subgroup, colDesc, cellw, cellh);
-                        listContent.SubList = subgroupElement;
+                        listContent.SubList.Add(subgroupElement);
                     }
                 }
 
@@ -536,8 +537,8 @@ namespace Eco.Report
     {
         /// <summary>
         /// Builds a new empty FlowDocument for each value and fills it from the stored rich text.
-        /// The value is first read as base64; if decoding fails, the string's UTF-8 bytes are used
-        /// instead. A null value decodes as an empty string, giving zero bytes and an empty
+        /// The value is first read as base64; if decoding fails, the string's UTF-8 bytes are loaded
+        /// as plain text instead. A null value decodes as an empty string, giving zero bytes and an empty
         /// document.
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -572,7 +573,7 @@ namespace Eco.Report
             mems.Position = 0;
 
             if (mems.Length > 0)
-                tr.Load(mems, DataFormats.XamlPackage);
+                tr.Load(mems, ok ? DataFormats.XamlPackage : DataFormats.Text);
             // A fresh document is returned every time, so each bound element holds its own
             // FlowDocument.
             return fd;
