@@ -300,107 +300,57 @@ namespace WECPOFLogic {
 		#endregion
 		#region Worktrail / History
 		public void WorkTrailInfo_Seek(string vmname) {
-			if (_OnWorkTrailInfo != null) _OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.Seek, ViewModelName = vmname });
+			if (OnWorkTrailInfo != null) OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.Seek, ViewModelName = vmname });
 		}
 		public void WorkTrailInfo_ModalOk(string vmname) {
-			if (_OnWorkTrailInfo != null) _OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.ModalOk, ViewModelName = vmname });
+			if (OnWorkTrailInfo != null) OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.ModalOk, ViewModelName = vmname });
 		}
 		public void WorkTrailInfo_ModalCancel(string vmname) {
-			if (_OnWorkTrailInfo != null) _OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.ModalCancel, ViewModelName = vmname });
+			if (OnWorkTrailInfo != null) OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.ModalCancel, ViewModelName = vmname });
 		}
 		public void WorkTrailInfo_ExecuteAction(string vmname, AbstractActionRuntime aa) {
-			if (_OnWorkTrailInfo != null) _OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.ExecuteAction, ViewModelName = vmname, Action = aa });
+			if (OnWorkTrailInfo != null) OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.ExecuteAction, ViewModelName = vmname, Action = aa });
 		}
 		public void WorkTrailInfo_BringUpReport(string vmname, string reportname, IObject rootobject) {
-			if (_OnWorkTrailInfo != null) _OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.BringUpReport, ViewModelName = vmname, ReportName = reportname, RootObject = rootobject });
+			if (OnWorkTrailInfo != null) OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.BringUpReport, ViewModelName = vmname, ReportName = reportname, RootObject = rootobject });
 		}
 		public void WorkTrailInfo_BringUpView(string vmname, IObject rootobject) {
-			if (_OnWorkTrailInfo != null) _OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.BringUpView, ViewModelName = vmname, RootObject = rootobject });
+			if (OnWorkTrailInfo != null) OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.BringUpView, ViewModelName = vmname, RootObject = rootobject });
 		}
 		public void WorkTrailInfo_Save(string vmname) {
-			if (_OnWorkTrailInfo != null) _OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.Save, ViewModelName = vmname });
+			if (OnWorkTrailInfo != null) OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.Save, ViewModelName = vmname });
 		}
 		public void WorkTrailInfo_Close(string vmname) {
-			if (_OnWorkTrailInfo != null) _OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.Close, ViewModelName = vmname });
+			if (OnWorkTrailInfo != null) OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.Close, ViewModelName = vmname });
 		}
 		public void WorkTrailInfo_Cancel(string vmname) {
-			if (_OnWorkTrailInfo != null) _OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.Cancel, ViewModelName = vmname });
+			if (OnWorkTrailInfo != null) OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.Cancel, ViewModelName = vmname });
 		}
 		public void WorkTrailInfo_EalAction(string vmname, string expression) {
-			if (_OnWorkTrailInfo != null) _OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.EalAction, ViewModelName = vmname, Expression = expression });
+			if (OnWorkTrailInfo != null) OnWorkTrailInfo(this, new WorkTrailArgs() { Kind = WorkTrailEnum.EalAction, ViewModelName = vmname, Expression = expression });
 		}
 
-		EventHandler<WorkTrailArgs> _OnWorkTrailInfo;
-		public event EventHandler<WorkTrailArgs> OnWorkTrailInfo {
-			add {
-				EventHandler<WorkTrailArgs> p, o;
-				do {
-					o = _OnWorkTrailInfo;
-					p = (EventHandler<WorkTrailArgs>)Delegate.Combine(o, value);
-				} while (System.Threading.Interlocked.CompareExchange<EventHandler<WorkTrailArgs>>(ref _OnWorkTrailInfo, p, o) != o);
-			}
-			remove {
-				EventHandler<WorkTrailArgs> p, o;
-				do {
-					o = _OnWorkTrailInfo;
-					p = (EventHandler<WorkTrailArgs>)Delegate.Remove(o, value);
-				} while (System.Threading.Interlocked.CompareExchange<EventHandler<WorkTrailArgs>>(ref _OnWorkTrailInfo, p, o) != o);
-			}
-		}
+		public event EventHandler<WorkTrailArgs> OnWorkTrailInfo;
 		#endregion
 
 		public void NotifyHeaderUpdate(IWECPOFWin screen, StackPanel sp) {
 			if (sp != null) {
-				if (_OnNotifyHeaderUpdate != null) _OnNotifyHeaderUpdate(this, new HeaderUpdateEventArgs() { Screen = screen, StackPanel = sp });
+				if (OnNotifyHeaderUpdate != null) OnNotifyHeaderUpdate(this, new HeaderUpdateEventArgs() { Screen = screen, StackPanel = sp });
 			}
 		}
 
-		EventHandler<HeaderUpdateEventArgs> _OnNotifyHeaderUpdate;
-		public event EventHandler<HeaderUpdateEventArgs> OnNotifyHeaderUpdate {
-			add {
-				EventHandler<HeaderUpdateEventArgs> p, o;
-				do {
-					o = _OnNotifyHeaderUpdate;
-					p = (EventHandler<HeaderUpdateEventArgs>)Delegate.Combine(o, value);
-				} while (System.Threading.Interlocked.CompareExchange<EventHandler<HeaderUpdateEventArgs>>(ref _OnNotifyHeaderUpdate, p, o) != o);
-			}
-
-			remove {
-				EventHandler<HeaderUpdateEventArgs> p, o;
-				do {
-					o = _OnNotifyHeaderUpdate;
-					p = (EventHandler<HeaderUpdateEventArgs>)Delegate.Remove(o, value);
-				} while (System.Threading.Interlocked.CompareExchange<EventHandler<HeaderUpdateEventArgs>>(ref _OnNotifyHeaderUpdate, p, o) != o);
-			}
-		}
+		public event EventHandler<HeaderUpdateEventArgs> OnNotifyHeaderUpdate;
 
 		public void NewRootObjectInspect(IWECPOFWin screen, ref Eco.ObjectRepresentation.IEcoObject ieo) {
 			if (ieo != null && ieo.AsIObject() != null) {
-				if (_OnNewRootObjectInspect != null) {
+				if (OnNewRootObjectInspect != null) {
 					NewRootObjectInspectEventArgs neroive = new NewRootObjectInspectEventArgs() { Screen = screen, Obj = ieo };
-					_OnNewRootObjectInspect(this, neroive);
+					OnNewRootObjectInspect(this, neroive);
 					ieo = neroive.Obj;
 				}
 			}
 		}
 
-		EventHandler<NewRootObjectInspectEventArgs> _OnNewRootObjectInspect;
-		public event EventHandler<NewRootObjectInspectEventArgs> OnNewRootObjectInspect {
-			add {
-				EventHandler<NewRootObjectInspectEventArgs> p, o;
-				do {
-					o = _OnNewRootObjectInspect;
-					p = (EventHandler<NewRootObjectInspectEventArgs>)Delegate.Combine(o, value);
-				} while (System.Threading.Interlocked.CompareExchange<EventHandler<NewRootObjectInspectEventArgs>>(ref _OnNewRootObjectInspect, p, o) != o);
-			}
-
-			remove {
-				EventHandler<NewRootObjectInspectEventArgs> p, o;
-				do {
-					o = _OnNewRootObjectInspect;
-					p = (EventHandler<NewRootObjectInspectEventArgs>)Delegate.Remove(o, value);
-				} while (System.Threading.Interlocked.CompareExchange<EventHandler<NewRootObjectInspectEventArgs>>(ref _OnNewRootObjectInspect, p, o) != o);
-			}
-		}
+		public event EventHandler<NewRootObjectInspectEventArgs> OnNewRootObjectInspect;
 	}
 }
