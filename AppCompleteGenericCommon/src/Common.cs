@@ -58,9 +58,9 @@ namespace AppCompleteGenericCommon
             return _rememberTheseErrors;
         }
 
-        public static void RememberThisError(string p)
+        public static void RememberThisError(string error)
         {
-            _rememberTheseErrors.Add(DateTime.Now.ToLongTimeString() + " " + p);
+            _rememberTheseErrors.Add(DateTime.Now.ToLongTimeString() + " " + error);
         }
 
         public static string GetServerUrl()
@@ -117,9 +117,9 @@ namespace AppCompleteGenericCommon
         }
 
 
-        public static DatabaseIdentity GetDatabaseIdFromString(string p)
+        public static DatabaseIdentity GetDatabaseIdFromString(string dbidstr)
         {
-            switch (p)
+            switch (dbidstr)
             {
                 case "admin":
                     return DatabaseIdentity.Admin;

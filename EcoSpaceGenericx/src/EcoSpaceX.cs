@@ -536,14 +536,14 @@ namespace EcoSpaceGenericx
 
     public class TypeSystemServiceImpl : ITypeSystemService
     {
-        private string _dbIndetifier;
+        private string _dbIdentifier;
         private IEcoTypeSystem _ets;
         Eco.Ocl.Impl.OclServiceImpl m_StaticOclService;
         private Eco.Framework.EcoServiceProvider m_ServiceProvider = new Eco.Framework.EcoServiceProvider();
 
-        public TypeSystemServiceImpl(string dbIndetifier, IEcoTypeSystem ets)
+        public TypeSystemServiceImpl(string dbIdentifier, IEcoTypeSystem ets)
         {
-            _dbIndetifier = dbIndetifier;
+            _dbIdentifier = dbIdentifier;
             _ets = ets;
             var r = new Eco.Ocl.Impl.OclSupport(_ets);
             r.ServiceProvider = m_ServiceProvider;

@@ -22,18 +22,18 @@ namespace EcoSpaceGenericx
 {
     public class UISeparatorImp : ISeparator
     {
-        public DialogResult MessageBoxShow(string p, string p_2, MessageBoxButtons messageBoxButtons, MessageBoxIcon messageBoxIcon)
+        public DialogResult MessageBoxShow(string text, string caption, MessageBoxButtons messageBoxButtons, MessageBoxIcon messageBoxIcon)
         {
-            Common.CentralLogging(p);
+            Common.CentralLogging(text);
             return System.Windows.Forms.DialogResult.No;
         }
 
-        public string ModlrSettingsGetSetting(string p)
+        public string ModlrSettingsGetSetting(string key)
         {
             return "";
         }
 
-        public void ModlrSettingsSetSettingAppWide(string p, string p_2)
+        public void ModlrSettingsSetSettingAppWide(string key, string value)
         {
         }
 
@@ -41,15 +41,15 @@ namespace EcoSpaceGenericx
         {
         }
 
-        public void ModlrSettingsSetSettingModelSpecific(string p, string p_2)
+        public void ModlrSettingsSetSettingModelSpecific(string key, string value)
         {
         }
 
-        public void ModlrLogicSetLoadedFile(string p)
+        public void ModlrLogicSetLoadedFile(string fileName)
         {
         }
 
-        public void ModlrLogicSetAppCompleteCloudGuid(string p, string p_2)
+        public void ModlrLogicSetAppCompleteCloudGuid(string guid, string name)
         {
         }
 
@@ -68,9 +68,9 @@ namespace EcoSpaceGenericx
 
         }
 
-        public void MessageBoxShow(string p)
+        public void MessageBoxShow(string text)
         {
-            Common.CentralLogging(p);
+            Common.CentralLogging(text);
         }
 
         public void ExceptionDialogShow(Exception e)

@@ -22,6 +22,6 @@ namespace WECPOFLogic {
 
 	public interface IWECPOFWinFactory {
 		IWECPOFWin GetNewReportWindow(EcoSpace es, string viewmodel, string nameofreport, IWECPOFWindowEnvironment env, out bool wasAccessDenied);
-		IWECPOFWin GetNewWindow(EcoSpace es, string p, IWECPOFWindowEnvironment env, string additionalReadOnlyExpression, out bool wasAccessDenied, bool newWindowIsModal, IEcoObject intendedRoot);
+		IWECPOFWin GetNewWindow(EcoSpace es, string viewModelName, IWECPOFWindowEnvironment env, string additionalReadOnlyExpression, out bool wasAccessDenied, bool newWindowIsModal, IEcoObject intendedRoot);
 	}
 }

@@ -30,7 +30,7 @@ namespace WECPOFLogic {
     public class WECPOFCommonTabBasedScreenLogic {
         private IWECPOFWindowEnvironment _winEnv;
         private EcoSpace _es;
-        private string p;
+        private string _viewModelName;
         private ViewModelWPFUserControl viewModelUC;
         private WECPOFTabBasedScreen _WECPOFTabBasedScreen;
         private EventSubscriber _subsForConstraints;
@@ -56,19 +56,19 @@ namespace WECPOFLogic {
         /// <summary>
         /// Needed to see how many additions are handled by the event "AllLoaded_ValueChanged" in _allLoaded.
         /// </summary>
-        private int _lastHandldedAllLoaded = 0;
+        private int _lastHandledAllLoaded = 0;
         private Dictionary<DataGrid, INotifyCollectionChanged> _allGridsCatchNewObjects = new Dictionary<DataGrid, INotifyCollectionChanged>();
         private bool _UpdateHeaderAlreadyPending = false;
         private List<string> _errors = new List<string>();
         private List<string> _warnings = new List<string>();
         private List<string> _info = new List<string>();
-        public WECPOFCommonTabBasedScreenLogic(IWECPOFWindowEnvironment winEnv, EcoSpace es, string p, Eco.ViewModel.WPF.ViewModelWPFUserControl viewModelUC, WECPOFTabBasedScreen WECPOFTabBasedScreen) {
+        public WECPOFCommonTabBasedScreenLogic(IWECPOFWindowEnvironment winEnv, EcoSpace es, string viewModelName, Eco.ViewModel.WPF.ViewModelWPFUserControl viewModelUC, WECPOFTabBasedScreen WECPOFTabBasedScreen) {
             _subs = new EventSubscriber();
             _subs.Receive += new EventHandler(_subs_Receive);
 
             _winEnv = winEnv;
             _es = es;
-            this.p = p;
+            _viewModelName = viewModelName;
             this.viewModelUC = viewModelUC;
             _subsForConstraints = new EventSubscriber();
             _subsForConstraints.Receive += new EventHandler(_subsForConstraints_Receive);
@@ -79,7 +79,7 @@ namespace WECPOFLogic {
             _WECPOFTabBasedScreen.UserControl.LayoutGrid.Background = new SolidColorBrush( Color.FromArgb(250, 255, 255, 255));
 
             viewModelUC.EcoSpaceType = es.GetType();
-            viewModelUC.ViewModelName = p;
+            viewModelUC.ViewModelName = viewModelName;
             viewModelUC.SetEcoSpace(es);
 
             _winEnv.AddWindow(_WECPOFTabBasedScreen);
@@ -185,14 +185,14 @@ namespace WECPOFLogic {
         }
         private void SearchForNewObjectsAndPossiblyAddThem() {
             IStateService ss = EcoServiceHelper.GetStateService(_es);
-            for (int i = _lastHandldedAllLoaded; i < _allLoaded.Count; i++) {
+            for (int i = _lastHandledAllLoaded; i < _allLoaded.Count; i++) {
                 IObject newObject = _allLoaded[i];
                 if (ss.IsNew(newObject) && !newObject.Deleted && newObject.UmlClass.ConformsTo(_seekerresultlist.UmlClass)) {
                     if (!_seekerresultlist.Contains(newObject))
                         _seekerresultlist.Add(newObject);
                 }
             }
-            _lastHandldedAllLoaded = System.Math.Max(0, _allLoaded.Count - 1);
+            _lastHandledAllLoaded = System.Math.Max(0, _allLoaded.Count - 1);
             _invalidatedTheSearchForNewObjects = false;
         }
         public void TearDown() {
@@ -228,10 +228,10 @@ namespace WECPOFLogic {
         }
         void WECPOFCommonTabBasedScreenLogic_PreViewKeyDownInGrid(object sender, KeyEventArgs e) {
             if (e.Key == Key.Return && sender is DataGrid && !e.Handled && e.OriginalSource is DataGridCell && !(e.OriginalSource as DataGridCell).IsEditing) {
-                ViewModelClass fixedVSpanEmbedThrough = (sender as DataGrid).Tag as ViewModelClass;
-                if (fixedVSpanEmbedThrough != null) {
+                ViewModelClass gridViewModelClass = (sender as DataGrid).Tag as ViewModelClass;
+                if (gridViewModelClass != null) {
                     bool gotoChanged = false;
-                    viewModelUC.Navigate(viewModelUC.Current(fixedVSpanEmbedThrough), fixedVSpanEmbedThrough, ref gotoChanged);
+                    viewModelUC.Navigate(viewModelUC.Current(gridViewModelClass), gridViewModelClass, ref gotoChanged);
                     e.Handled = gotoChanged;
                 }
             }
@@ -598,7 +598,7 @@ namespace WECPOFLogic {
 
             IObjectList currentlyDirty = EcoServiceHelper.GetDirtyListForContextService(win.GetEcoSpace()).GetContextDirtyList(win.Identity);
             bool enableSave = true;
-            string back_lable = WECPOFWindowEnvironment.Text_Back_Button;
+            string backLabel = WECPOFWindowEnvironment.Text_Back_Button;
             string colorKey = "WECPOFCommandButtonHiLiteBackground";
             if (currentlyDirty.Count == 0) {
                 enableSave = false;
@@ -615,7 +615,7 @@ namespace WECPOFLogic {
             AutomationProperties.SetAutomationId(b, "Save");
             AutomationProperties.SetName(b, "Save");
 
-            Button b2 = new Button() { Content = back_lable };
+            Button b2 = new Button() { Content = backLabel };
             rightCommandPanel.Children.Add(b2);
             b2.Click += new RoutedEventHandler(b_Back_Click);
             StyleCommandButton(b2);

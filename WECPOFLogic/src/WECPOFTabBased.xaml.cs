@@ -597,13 +597,13 @@ namespace WECPOFLogic
         public event EventHandler<ScreenCreatedArgs> ScreenCreatedAfterPopulate;
 
 
-        IWECPOFWin IWECPOFWinFactory.GetNewWindow(EcoSpace es, string p, IWECPOFWindowEnvironment env, string additionalReadOnlyExpression, out bool wasAccessDenied, bool newWindowIsModal, IEcoObject intendedRoot)
+        IWECPOFWin IWECPOFWinFactory.GetNewWindow(EcoSpace es, string viewModelName, IWECPOFWindowEnvironment env, string additionalReadOnlyExpression, out bool wasAccessDenied, bool newWindowIsModal, IEcoObject intendedRoot)
         {
-            WECPOFTabBasedScreen w = GetGenericWindow(es, p, env, additionalReadOnlyExpression, out wasAccessDenied, newWindowIsModal, intendedRoot);
+            WECPOFTabBasedScreen w = GetGenericWindow(es, viewModelName, env, additionalReadOnlyExpression, out wasAccessDenied, newWindowIsModal, intendedRoot);
             return w;
         }
 
-        private WECPOFTabBasedScreen GetGenericWindow(EcoSpace es, string p, IWECPOFWindowEnvironment env, 
+        private WECPOFTabBasedScreen GetGenericWindow(EcoSpace es, string viewModelName, IWECPOFWindowEnvironment env, 
                     string additionalReadOnlyExpression, out bool wasAccessDenied, bool newWindowIsModal,IEcoObject intendedRoot)
         {            
             WECPOFTabBasedScreen w;
@@ -616,7 +616,7 @@ namespace WECPOFLogic
             w.Resources = env.CurrentStyleDict;            
 
             if (ScreenCreatedBeforePopulate != null)
-                ScreenCreatedBeforePopulate(this, new ScreenCreatedArgs() { EcoSpace = es, ViewModelName = p, Env = env, Screen = w });
+                ScreenCreatedBeforePopulate(this, new ScreenCreatedArgs() { EcoSpace = es, ViewModelName = viewModelName, Env = env, Screen = w });
 
             w.ViewModelUC.OnBeforeUseOfExternalExpressionForReadOnly +=
                 new EventHandler<EventArgsForOnBeforeUseOfExternalExpressionForReadOnly>(
@@ -628,7 +628,7 @@ namespace WECPOFLogic
                     }
                 );
 
-            w.SetEcoSpaceAndVmName(es, p, this, additionalReadOnlyExpression);
+            w.SetEcoSpaceAndVmName(es, viewModelName, this, additionalReadOnlyExpression);
 
 
             bool connectNow = w.ViewModelUC.ViewModel.VisibleDueToAccessGroups(es, intendedRoot != null ? intendedRoot.AsIObject() : null);
@@ -638,10 +638,10 @@ namespace WECPOFLogic
                 wasAccessDenied = true;
             }
 
-            HandleInitialZoom(w, p);
+            HandleInitialZoom(w, viewModelName);
 
             if (ScreenCreatedAfterPopulate != null)
-                ScreenCreatedAfterPopulate(this, new ScreenCreatedArgs() { EcoSpace = es, ViewModelName = p, Env = env, Screen = w });
+                ScreenCreatedAfterPopulate(this, new ScreenCreatedArgs() { EcoSpace = es, ViewModelName = viewModelName, Env = env, Screen = w });
 
 
            
@@ -652,9 +652,9 @@ namespace WECPOFLogic
         public event EventHandler<OnUserZoomForWinTypeArgs> OnSaveUserZoomForWinType;
         public event EventHandler<OnUserZoomForWinTypeArgs> OnGetUserZoomForWinType;
 
-        private void HandleInitialZoom(WECPOFTabBasedScreen x, string p)
+        private void HandleInitialZoom(WECPOFTabBasedScreen screen, string viewModelName)
         {
-            ITaggedValue tv =x.ViewModelUC.ViewModel.TaggedValues.GetItemByTag(EcoTaggedValues.InitialZoom.Tag);
+            ITaggedValue tv =screen.ViewModelUC.ViewModel.TaggedValues.GetItemByTag(EcoTaggedValues.InitialZoom.Tag);
             int zoomPercentage = 100;
             if (tv != null && tv.Value!=null)
             {
@@ -664,11 +664,11 @@ namespace WECPOFLogic
 
             if (OnGetUserZoomForWinType != null)
             {
-                OnUserZoomForWinTypeArgs e = new OnUserZoomForWinTypeArgs() { ViewName = p, ZoomPercentage = zoomPercentage };
+                OnUserZoomForWinTypeArgs e = new OnUserZoomForWinTypeArgs() { ViewName = viewModelName, ZoomPercentage = zoomPercentage };
                 OnGetUserZoomForWinType(this, e);
                 zoomPercentage = e.ZoomPercentage;
             }
-            x.SetZoom(zoomPercentage);
+            screen.SetZoom(zoomPercentage);
         }
 
         internal void ZoomForWindowChangedValue(string viewmodelname, int zoom)
@@ -1059,9 +1059,9 @@ namespace WECPOFLogic
             {
                 if (OnNewRootObjectInspect != null)
                 {
-                    NewRootObjectInspectEventArgs nroiea = new NewRootObjectInspectEventArgs() { Screen = screen, Obj = ieo };
-                    OnNewRootObjectInspect(this, nroiea);
-                    ieo = nroiea.Obj;
+                    NewRootObjectInspectEventArgs args = new NewRootObjectInspectEventArgs() { Screen = screen, Obj = ieo };
+                    OnNewRootObjectInspect(this, args);
+                    ieo = args.Obj;
                 }
             }
         }

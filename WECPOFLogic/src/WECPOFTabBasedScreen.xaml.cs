@@ -310,10 +310,10 @@ namespace WECPOFLogic {
 
 		#endregion
 
-		internal void SetEcoSpaceAndVmName(EcoSpace es, string p, WECPOFTabBased wecpoftabbased, string additionalReadOnlyExpression) {
+		internal void SetEcoSpaceAndVmName(EcoSpace es, string viewModelName, WECPOFTabBased wecpoftabbased, string additionalReadOnlyExpression) {
 			_winEnv = wecpoftabbased;
 			viewModelUC.ExternalExpressionForReadOnly = additionalReadOnlyExpression;
-			_WECPOFCommonTabBasedScreenLogic = new WECPOFCommonTabBasedScreenLogic(_winEnv, es, p, viewModelUC, this);
+			_WECPOFCommonTabBasedScreenLogic = new WECPOFCommonTabBasedScreenLogic(_winEnv, es, viewModelName, viewModelUC, this);
 			_WECPOFCommonTabBasedScreenLogic.NotifyAboutSearchLimit += new EventHandler<NotifyAboutSearchLimitArgs>(_WECPOFCommonTabBasedScreenLogic_NotifyAboutSearchLimit);
 			viewModelUC.LayoutGrid.SetResourceReference(Panel.BackgroundProperty, "WECPOFWinContentBackgroundBrush");
 			if (ViewModelUC.ViewModel != null)

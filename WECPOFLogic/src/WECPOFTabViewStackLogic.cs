@@ -78,43 +78,43 @@ namespace WECPOFLogic {
                 }
             }
         }
-        private void UnstackPanelContent(TabItem x, bool handOverDirtiesToNewWindow, out bool cancel) {
+        private void UnstackPanelContent(TabItem tab, bool handOverDirtiesToNewWindow, out bool cancel) {
             _inUnstackPanelContent++;
             try {
                 cancel = false;
-                EnsureTabInStack(x);
-                if (_screensPerTabStack[x].Count == 0) {
-                    RemoveTabAndCleanUp(x);
-                    SwitchContent(x, null);
+                EnsureTabInStack(tab);
+                if (_screensPerTabStack[tab].Count == 0) {
+                    RemoveTabAndCleanUp(tab);
+                    SwitchContent(tab, null);
                     return;
                 }
-                IWECPOFWin adrComp = _screensPerTabStack[x][_screensPerTabCursor[x]];
-                if (adrComp is WECPOFTabBasedScreen && (adrComp as WECPOFTabBasedScreen).IsClosing())
+                IWECPOFWin closingScreen = _screensPerTabStack[tab][_screensPerTabCursor[tab]];
+                if (closingScreen is WECPOFTabBasedScreen && (closingScreen as WECPOFTabBasedScreen).IsClosing())
                     return;
-                if (adrComp is WECPOFTabBasedScreen)
-                    (adrComp as WECPOFTabBasedScreen).WinEnv.WorkTrailInfo_Close((adrComp as WECPOFTabBasedScreen).ViewModelUC.ViewModelName);
-                IWECPOFWin adrComp2 = null;
-                if (_screensPerTabStack[x].Count > 1) {
-                    adrComp2 = _screensPerTabStack[x][_screensPerTabCursor[x] > 0 ? _screensPerTabCursor[x] - 1 : 1];
+                if (closingScreen is WECPOFTabBasedScreen)
+                    (closingScreen as WECPOFTabBasedScreen).WinEnv.WorkTrailInfo_Close((closingScreen as WECPOFTabBasedScreen).ViewModelUC.ViewModelName);
+                IWECPOFWin nextScreen = null;
+                if (_screensPerTabStack[tab].Count > 1) {
+                    nextScreen = _screensPerTabStack[tab][_screensPerTabCursor[tab] > 0 ? _screensPerTabCursor[tab] - 1 : 1];
                 }
-                if (adrComp2 != null && handOverDirtiesToNewWindow) {
-                    MoveDirtiesFromTo(adrComp, adrComp2);
+                if (nextScreen != null && handOverDirtiesToNewWindow) {
+                    MoveDirtiesFromTo(closingScreen, nextScreen);
                 }
-                CommonStuff.CheckAskSave((adrComp as WECPOFTabBasedScreen).WinEnv, adrComp, out cancel);
+                CommonStuff.CheckAskSave((closingScreen as WECPOFTabBasedScreen).WinEnv, closingScreen, out cancel);
                 if (cancel)
                     return;
-                (adrComp as WECPOFTabBasedScreen).SetIsClosing();
-                if (adrComp2 != null) {
-                    _screensPerTabStack[x].Remove(adrComp);
-                    if (_screensPerTabCursor.ContainsKey(x))
-                        _screensPerTabCursor[x] = Math.Max(0, _screensPerTabCursor[x] - 1);
-                    SwitchContent(x, adrComp2);
+                (closingScreen as WECPOFTabBasedScreen).SetIsClosing();
+                if (nextScreen != null) {
+                    _screensPerTabStack[tab].Remove(closingScreen);
+                    if (_screensPerTabCursor.ContainsKey(tab))
+                        _screensPerTabCursor[tab] = Math.Max(0, _screensPerTabCursor[tab] - 1);
+                    SwitchContent(tab, nextScreen);
                 }
                 else {
-                    RemoveTabAndCleanUp(x);
-                    SwitchContent(x, null);
+                    RemoveTabAndCleanUp(tab);
+                    SwitchContent(tab, null);
                 }
-                adrComp.TearDown();
+                closingScreen.TearDown();
                 UpdateStateOfBackForwardButtons();
                 var win = CurrentWindow();
                 if (win is WECPOFTabBasedScreen) {
@@ -122,7 +122,7 @@ namespace WECPOFLogic {
                     (win as WECPOFTabBasedScreen).RestoreKeyboardFocus();
                 }
                 else
-                    if (adrComp2 == null) {
+                    if (nextScreen == null) {
                         if (_stackPanelForRightButtons != null) {
                             WECPOFCommonTabBasedScreenLogic.ClearCommandButtons(_stackPanelForRightButtons.Children);
                         }
@@ -143,52 +143,52 @@ namespace WECPOFLogic {
             }
             dirtyListForContextService.Clear();
         }
-        private void RemoveTabAndCleanUp(TabItem x) {
-            _tabs.Remove(x);
-            if (_screensPerTabStack.ContainsKey(x))
-                _screensPerTabStack.Remove(x);
-            if (_screensPerTabCursor.ContainsKey(x))
-                _screensPerTabCursor.Remove(x);
+        private void RemoveTabAndCleanUp(TabItem tab) {
+            _tabs.Remove(tab);
+            if (_screensPerTabStack.ContainsKey(tab))
+                _screensPerTabStack.Remove(tab);
+            if (_screensPerTabCursor.ContainsKey(tab))
+                _screensPerTabCursor.Remove(tab);
         }
-        private void SwitchContent(TabItem x, IWECPOFWin newcontent) {
-            if (x.Content != newcontent) {
+        private void SwitchContent(TabItem tab, IWECPOFWin newcontent) {
+            if (tab.Content != newcontent) {
                 if (newcontent != null && newcontent != _avoidMovingBackToThisSinceItIsClosing) {
                     Eco.Services.EcoServiceHelper.GetDirtyListForContextService(newcontent.GetEcoSpace()).EnterContext(newcontent.Identity);
                 }
-                x.Content = newcontent;
+                tab.Content = newcontent;
                 if (OnContentSwitch != null)
                     OnContentSwitch(this,
-                        new OnContentSwitchEventArgs() { TabItem = x, WECPOFWin = newcontent });
+                        new OnContentSwitchEventArgs() { TabItem = tab, WECPOFWin = newcontent });
             }
         }
-        private void EnsureTabInStack(TabItem x) {
-            if (!_screensPerTabStack.ContainsKey(x))
-                _screensPerTabStack.Add(x, new List<IWECPOFWin>());
-            if (!_screensPerTabCursor.ContainsKey(x))
-                _screensPerTabCursor.Add(x, _screensPerTabStack[x].Count - 1);
+        private void EnsureTabInStack(TabItem tab) {
+            if (!_screensPerTabStack.ContainsKey(tab))
+                _screensPerTabStack.Add(tab, new List<IWECPOFWin>());
+            if (!_screensPerTabCursor.ContainsKey(tab))
+                _screensPerTabCursor.Add(tab, _screensPerTabStack[tab].Count - 1);
         }
-        private void StackPanelContent(TabItem x, IWECPOFWin wECPOFWin) {
+        private void StackPanelContent(TabItem tab, IWECPOFWin wECPOFWin) {
             if (CurrentWindow() is WECPOFTabBasedScreen)
                 (CurrentWindow() as WECPOFTabBasedScreen).RememberKeyFocus();
-            EnsureTabInStack(x);
-            int cursor = _screensPerTabCursor[x];
-            while (_screensPerTabStack[x].Count - 1 > cursor) {
-                IWECPOFWin adrComp4 = _screensPerTabStack[x][_screensPerTabStack[x].Count - 1];
-                _screensPerTabStack[x].Remove(adrComp4);
-                adrComp4.TearDown();
+            EnsureTabInStack(tab);
+            int cursor = _screensPerTabCursor[tab];
+            while (_screensPerTabStack[tab].Count - 1 > cursor) {
+                IWECPOFWin forwardScreen = _screensPerTabStack[tab][_screensPerTabStack[tab].Count - 1];
+                _screensPerTabStack[tab].Remove(forwardScreen);
+                forwardScreen.TearDown();
             }
-            _screensPerTabStack[x].Add(wECPOFWin);
-            SwitchContent(x, wECPOFWin);
-            _screensPerTabCursor[x] = _screensPerTabStack[x].Count - 1;
+            _screensPerTabStack[tab].Add(wECPOFWin);
+            SwitchContent(tab, wECPOFWin);
+            _screensPerTabCursor[tab] = _screensPerTabStack[tab].Count - 1;
             UpdateStateOfBackForwardButtons();
         }
         private int _inUnstackPanelContent = 0;
         Dictionary<TabItem, List<IWECPOFWin>> _screensPerTabStack = new Dictionary<TabItem, List<IWECPOFWin>>();
         Dictionary<TabItem, int> _screensPerTabCursor = new Dictionary<TabItem, int>();
         private void UpdateStateOfBackForwardButtons() {
-            TabItem x1 = (this.tabControl1.SelectedItem as TabItem);
-            if (x1 != null) {
-                EnsureTabInStack(x1);
+            TabItem selectedTab = (this.tabControl1.SelectedItem as TabItem);
+            if (selectedTab != null) {
+                EnsureTabInStack(selectedTab);
             }
             else {
             }
@@ -206,9 +206,9 @@ namespace WECPOFLogic {
             StackPanel stackpanel = new StackPanel();
             FrameworkElement x = stackpanel;
             stackpanel.Orientation = Orientation.Horizontal;
-            TextBlock adrComp0 = new TextBlock() { Text = header };
-            adrComp0.SetResourceReference(FrameworkElement.StyleProperty, "WECPOFWINHeaderStyle");
-            stackpanel.Children.Add(adrComp0);
+            TextBlock headerText = new TextBlock() { Text = header };
+            headerText.SetResourceReference(FrameworkElement.StyleProperty, "WECPOFWINHeaderStyle");
+            stackpanel.Children.Add(headerText);
             Grid grid;
             if (screen != null) {
                 if (screen.ViewModelUC != null) {
@@ -253,10 +253,10 @@ namespace WECPOFLogic {
 			} catch {
 				if (e.Data != null) {
 					if (GlobalConvertWinformDataObjectEvent != null) {
-						var adrComp2 = new TGlobalConvertWinformDataObjectArgs();
-						adrComp2.input = e.Data;
-						GlobalConvertWinformDataObjectEvent(this, adrComp2);
-						data = adrComp2.output as ExternalIdRefList;
+						var convertArgs = new TGlobalConvertWinformDataObjectArgs();
+						convertArgs.input = e.Data;
+						GlobalConvertWinformDataObjectEvent(this, convertArgs);
+						data = convertArgs.output as ExternalIdRefList;
 					}
 				}
 			}
@@ -269,8 +269,8 @@ namespace WECPOFLogic {
         private void dragPoint_MouseMove(object sender, MouseEventArgs e) {
             if (e.MouseDevice.LeftButton == MouseButtonState.Pressed) {
                 if ((sender as FrameworkElement).Tag is WECPOFTabBasedScreen && ((sender as FrameworkElement).Tag as WECPOFTabBasedScreen).ViewModelUC != null && ((sender as FrameworkElement).Tag as WECPOFTabBasedScreen).ViewModelUC.RootObject != null) {
-                    ExternalIdRefList bus = new ExternalIdRefList(((sender as FrameworkElement).Tag as WECPOFTabBasedScreen).ViewModelUC.RootObject);
-                    DragDrop.DoDragDrop(sender as DependencyObject, bus, DragDropEffects.Link);
+                    ExternalIdRefList dragData = new ExternalIdRefList(((sender as FrameworkElement).Tag as WECPOFTabBasedScreen).ViewModelUC.RootObject);
+                    DragDrop.DoDragDrop(sender as DependencyObject, dragData, DragDropEffects.Link);
                 }
             }
         }
@@ -280,12 +280,12 @@ namespace WECPOFLogic {
             tabitem = tabFor;
             if (tabFor != null)
             {
-                IWECPOFWin adrComp2 = null;
+                IWECPOFWin openingScreen = null;
                 if (_screensPerTabStack[tabFor].Count > 1) {
-                    adrComp2 = _screensPerTabStack[tabFor][_screensPerTabStack[tabFor].Count - 2];
-                    if (adrComp2 != null) {
-                        MoveDirtiesFromTo(screen, adrComp2);
-                        SwitchContent(tabFor, adrComp2);
+                    openingScreen = _screensPerTabStack[tabFor][_screensPerTabStack[tabFor].Count - 2];
+                    if (openingScreen != null) {
+                        MoveDirtiesFromTo(screen, openingScreen);
+                        SwitchContent(tabFor, openingScreen);
                         _avoidMovingBackToThisSinceItIsClosing = screen;
                     }
                 }
@@ -303,8 +303,8 @@ namespace WECPOFLogic {
             Close(screen, false);
         }
         public void Close(WECPOFTabBasedScreen screen, bool handOverDirtiesToNewWindow) {
-            bool adrComp;
-            Close(screen, handOverDirtiesToNewWindow, out adrComp);
+            bool cancel;
+            Close(screen, handOverDirtiesToNewWindow, out cancel);
         }
         public void Close(WECPOFTabBasedScreen screen, bool handOverDirtiesToNewWindow, out bool cancel) {
             cancel = false;

@@ -207,8 +207,8 @@ namespace WECPOFLogic
         {
             try
             {
-                List<ViewModelClass> primaryDirtyList;
-                SearchLogic.ExecuteSearch(GetEcoSpace(), ViewModelUC.ViewModel, ref _searchbatch, ref _oldseekvalues, out primaryDirtyList, 100);
+                List<ViewModelClass> seekerVMCInEffect;
+                SearchLogic.ExecuteSearch(GetEcoSpace(), ViewModelUC.ViewModel, ref _searchbatch, ref _oldseekvalues, out seekerVMCInEffect, 100);
             }
             catch (Exception x)
             {

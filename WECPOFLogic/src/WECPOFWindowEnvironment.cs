@@ -135,9 +135,9 @@ namespace WECPOFLogic {
 			return newWindow;
 		}
 
-		public IWECPOFWin GetNewWindow(Eco.Handles.EcoSpace es, string p, IWECPOFWindowEnvironment env, string additionalReadOnlyExpression, out bool wasAccessDenied, bool newWindowIsModal, IEcoObject intendedRoot) {
+		public IWECPOFWin GetNewWindow(Eco.Handles.EcoSpace es, string viewModelName, IWECPOFWindowEnvironment env, string additionalReadOnlyExpression, out bool wasAccessDenied, bool newWindowIsModal, IEcoObject intendedRoot) {
 			wasAccessDenied = false;
-			WECPOFWin newWindow = new WECPOFWin(es, p, this);
+			WECPOFWin newWindow = new WECPOFWin(es, viewModelName, this);
 			_yStaffle = _yStaffle + 20;	// enables multiple launches
 			_xStaffle = _xStaffle + 20;	// enables multiple launches
 
@@ -344,9 +344,9 @@ namespace WECPOFLogic {
 		public void NewRootObjectInspect(IWECPOFWin screen, ref Eco.ObjectRepresentation.IEcoObject ieo) {
 			if (ieo != null && ieo.AsIObject() != null) {
 				if (OnNewRootObjectInspect != null) {
-					NewRootObjectInspectEventArgs neroive = new NewRootObjectInspectEventArgs() { Screen = screen, Obj = ieo };
-					OnNewRootObjectInspect(this, neroive);
-					ieo = neroive.Obj;
+					NewRootObjectInspectEventArgs args = new NewRootObjectInspectEventArgs() { Screen = screen, Obj = ieo };
+					OnNewRootObjectInspect(this, args);
+					ieo = args.Obj;
 				}
 			}
 		}

@@ -42,17 +42,17 @@ namespace Modlr.Logic.NoUI
 {
     public partial interface ISeparator
     {
-        DialogResult MessageBoxShow(string p, string p_2, MessageBoxButtons messageBoxButtons, MessageBoxIcon messageBoxIcon);
-        string ModlrSettingsGetSetting(string p);
-        void ModlrSettingsSetSettingAppWide(string p, string p_2);
+        DialogResult MessageBoxShow(string text, string caption, MessageBoxButtons messageBoxButtons, MessageBoxIcon messageBoxIcon);
+        string ModlrSettingsGetSetting(string key);
+        void ModlrSettingsSetSettingAppWide(string key, string value);
         void ModlrSettingsSaveSettings();
-        void ModlrSettingsSetSettingModelSpecific(string p, string p_2);
-        void ModlrLogicSetLoadedFile(string p);
-        void ModlrLogicSetAppCompleteCloudGuid(string p, string p_2);
+        void ModlrSettingsSetSettingModelSpecific(string key, string value);
+        void ModlrLogicSetLoadedFile(string fileName);
+        void ModlrLogicSetAppCompleteCloudGuid(string guid, string name);
         string ModlrLogicGetAppCompleteCloudGuid();
         string ModlrLogicGetAppCompleteCloudName();
         void ShowFormRunningModel(RunningModel.RunningModelEcoSpace runningModelEcoSpace, bool autostartUI);
-        void MessageBoxShow(string p);
+        void MessageBoxShow(string text);
         void ExceptionDialogShow(Exception e);
         void LoadingAnimation(bool start);
         void IndexModel();
