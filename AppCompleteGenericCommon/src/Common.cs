@@ -243,7 +243,7 @@ namespace AppCompleteGenericCommon
             {
                 if (BrowserInteropHelper.IsBrowserHosted)
                 {
-                    var address = BrowserInteropHelper.Source.AbsoluteUri.ToString();
+                    var address = BrowserInteropHelper.Source.AbsoluteUri;
                     address = address.Split(new string[] { splitat }, StringSplitOptions.RemoveEmptyEntries)[0];
 
 

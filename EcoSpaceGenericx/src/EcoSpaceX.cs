@@ -274,9 +274,8 @@ namespace EcoSpaceGenericx
             {
                 Monitor.Enter(_freeEcoSpaceX, ref lockTaken);
 
-                foreach (var e in _freeEcoSpaceX)
+                foreach (RunningModelEcoSpaceBase x in _freeEcoSpaceX)
                 {
-                    RunningModelEcoSpaceBase x = e;
                     if (x.CreationChecksum == appchecksum)
                     {
                         rm = x;
@@ -360,7 +359,6 @@ namespace EcoSpaceGenericx
                 cred.UserName.UserName = _user;
                 cred.UserName.Password = _pwd;
             }
-            string typ = e.Factory.Endpoint.Binding.GetType().Name;
         }
 
         /// <summary>
@@ -401,10 +399,8 @@ namespace EcoSpaceGenericx
 
         private static void DeleteUnusedFreeEcoSpacesOfSameTypeWithWrongChecksum(Type esTypeToCheck, String checksumToKeep)
         {
-            RunningModelEcoSpaceBase[] candidates = _freeEcoSpaceX.ToArray();
-            for (int i = 0; i < candidates.Length; i++)
+            foreach (RunningModelEcoSpaceBase candidate in _freeEcoSpaceX.ToArray())
             {
-                RunningModelEcoSpaceBase candidate = candidates[i];
                 if (candidate.GetType() == esTypeToCheck && candidate.CreationChecksum != checksumToKeep)
                 {
                     _freeEcoSpaceX.Remove(candidate);
@@ -494,7 +490,7 @@ namespace EcoSpaceGenericx
                 string pathForTempAss = Common.DirectoryForTempAss();
 
 
-                var acapp = acapps.Where(x => x.DatabaseIdentity == dbidentity).Select(x => x).First();
+                var acapp = acapps.Where(x => x.DatabaseIdentity == dbidentity).First();
 
 
 

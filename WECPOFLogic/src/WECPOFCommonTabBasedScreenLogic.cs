@@ -123,8 +123,8 @@ namespace WECPOFLogic {
                                     _spawnedMenus.Add(cm, vc);
                                 c.GotFocus += new RoutedEventHandler(c_GotFocus);
                                 if (c is DataGrid) {
-                                    ((c as DataGrid)).SelectionChanged += new SelectionChangedEventHandler(WECPOFTabBasedScreen_SelectionChanged);
-                                    ((c as DataGrid)).PreviewKeyDown += new KeyEventHandler(WECPOFCommonTabBasedScreenLogic_PreViewKeyDownInGrid);
+                                    (c as DataGrid).SelectionChanged += new SelectionChangedEventHandler(WECPOFTabBasedScreen_SelectionChanged);
+                                    (c as DataGrid).PreviewKeyDown += new KeyEventHandler(WECPOFCommonTabBasedScreenLogic_PreViewKeyDownInGrid);
                                     HookItemsSourceChanges(c as DataGrid);
                                 }
                             }
@@ -140,7 +140,7 @@ namespace WECPOFLogic {
                                         if (cm != null)
                                             _spawnedMenus.Add(cm, vcol.ColumnForPickList.DetailAssociation);
                                         if (c is ComboBox)
-                                            ((c as ComboBox)).SelectionChanged += new SelectionChangedEventHandler(WECPOFTabBasedScreen_SelectionChanged);
+                                            (c as ComboBox).SelectionChanged += new SelectionChangedEventHandler(WECPOFTabBasedScreen_SelectionChanged);
                                     }
                                 }
                             }
@@ -354,8 +354,6 @@ namespace WECPOFLogic {
                         _rootobjectToSuperwise = null;
                     }
                 }
-            } catch {
-                throw;
             } finally {
                 _reEntryGuard = false;
             }
@@ -483,7 +481,7 @@ namespace WECPOFLogic {
 
                 rightCommandPanel.Children.Add(border);
                 foreach (string s in errors) {
-                    (sp).Children.Add(new TextBlock()
+                    sp.Children.Add(new TextBlock()
                     {
                         Text = s,
                         TextWrapping = TextWrapping.Wrap,
@@ -508,17 +506,15 @@ namespace WECPOFLogic {
             }
 
             foreach (ViewModelClass vc in _viewModelClassesThatAlwaysShouldShowCommands) {
-                ViewModelClass potential = vc;
-                if (vcsToDoButtonsFor.IndexOf(potential) == -1)
-                    vcsToDoButtonsFor.Add(potential);
+                if (vcsToDoButtonsFor.IndexOf(vc) == -1)
+                    vcsToDoButtonsFor.Add(vc);
             }
 
             if (focusedViewModelClass != null && vcsToDoButtonsFor.IndexOf(focusedViewModelClass) == -1)
                 vcsToDoButtonsFor.Add(focusedViewModelClass);
 
-            foreach (ViewModelClass vcc in vcsToDoButtonsFor) {
-                ViewModelClass potential = vcc;
-                DoButtonsForOneViewModelClass(potential, rightCommandPanel);
+            foreach (ViewModelClass vc in vcsToDoButtonsFor) {
+                DoButtonsForOneViewModelClass(vc, rightCommandPanel);
             }
         }
 

@@ -10,11 +10,8 @@ using System.Windows;
 using Eco.Services;
 using Eco.ObjectRepresentation;
 using System.Linq;
-using Eco.ObjectRepresentation;
 using Eco.Actions.Runtime;
 using Eco.ViewModel.Runtime;
-
-using Eco.ObjectRepresentation;
 
 namespace WECPOFLogic
 {

@@ -154,13 +154,9 @@ namespace WECPOFLogic
                 if (Directory.Exists(PathToStyles))
                 {
 
-                    string[] files = Directory.GetFiles(PathToStyles);
-                    string file;
-                    FileInfo fi;
-                    for (int i = 0; i < files.Length; i++)
+                    foreach (string file in Directory.GetFiles(PathToStyles))
                     {
-                        file = files[i];
-                        fi = new FileInfo(file);
+                        FileInfo fi = new FileInfo(file);
                         if (String.Compare(fi.Extension, ".xaml", true, System.Globalization.CultureInfo.InvariantCulture) == 0)
                         {
                             _skins.Add(fi.Name.Remove(fi.Name.IndexOf(".")), fi.Name);

@@ -599,8 +599,7 @@ namespace WECPOFLogic
 
         IWECPOFWin IWECPOFWinFactory.GetNewWindow(EcoSpace es, string viewModelName, IWECPOFWindowEnvironment env, string additionalReadOnlyExpression, out bool wasAccessDenied, bool newWindowIsModal, IEcoObject intendedRoot)
         {
-            WECPOFTabBasedScreen w = GetGenericWindow(es, viewModelName, env, additionalReadOnlyExpression, out wasAccessDenied, newWindowIsModal, intendedRoot);
-            return w;
+            return GetGenericWindow(es, viewModelName, env, additionalReadOnlyExpression, out wasAccessDenied, newWindowIsModal, intendedRoot);
         }
 
         private WECPOFTabBasedScreen GetGenericWindow(EcoSpace es, string viewModelName, IWECPOFWindowEnvironment env, 
@@ -720,8 +719,7 @@ namespace WECPOFLogic
 
         public IWECPOFWin CurrentWindow()
         {
-            IWECPOFWin ret = _WECPOFTabViewStackLogic.CurrentWindow();
-            return ret;            
+            return _WECPOFTabViewStackLogic.CurrentWindow();
         }
 
         #region autotestingsupport

@@ -190,21 +190,16 @@ namespace WECPOFLogic {
             if (selectedTab != null) {
                 EnsureTabInStack(selectedTab);
             }
-            else {
-            }
         }
         internal void ScreenRequestHeaderUpdate(WECPOFTabBasedScreen screen, string header) {
-            int invar = 0;
-            foreach (var tabs in _tabs) {
-                if (tabs.Content == screen) {
-                    _tabs[invar].Header = CreateHeader(tabs, screen, header);
+            foreach (var tab in _tabs) {
+                if (tab.Content == screen) {
+                    tab.Header = CreateHeader(tab, screen, header);
                 }
-                ++invar;
             }
         }
         private FrameworkElement CreateHeader(TabItem tab, WECPOFTabBasedScreen screen, string header) {
             StackPanel stackpanel = new StackPanel();
-            FrameworkElement x = stackpanel;
             stackpanel.Orientation = Orientation.Horizontal;
             TextBlock headerText = new TextBlock() { Text = header };
             headerText.SetResourceReference(FrameworkElement.StyleProperty, "WECPOFWINHeaderStyle");
@@ -229,7 +224,7 @@ namespace WECPOFLogic {
             stackpanel.Children.Add(new CloseButton(this, screen));
             if (screen != null && screen.WinEnv != null)
                 screen.WinEnv.NotifyHeaderUpdate(screen, stackpanel);
-            return x;
+            return stackpanel;
         }
         private void dragPoint_Drop(object sender, DragEventArgs e) {
             var data = GetDDExternalIdRefList(e);

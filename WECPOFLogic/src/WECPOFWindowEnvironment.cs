@@ -239,9 +239,7 @@ namespace WECPOFLogic {
 		List<EcoObjectWindowTuple> _rootedwindows = new List<EcoObjectWindowTuple>();
 
 		public void UnRegisterRootedWindow(IEcoObject viewmodelroot, IWECPOFWin wpw) {
-			EcoObjectWindowTuple[] emptylist = _rootedwindows.ToArray();
-			for (int t = 0; t < emptylist.Length; t++) {
-				EcoObjectWindowTuple eowt = emptylist[t];
+			foreach (EcoObjectWindowTuple eowt in _rootedwindows.ToArray()) {
 				if (eowt.obj == viewmodelroot && eowt.win.ViewModelName == wpw.ViewModelName) {
 					_rootedwindows.Remove(eowt);
 				}

@@ -268,8 +268,7 @@ namespace Eco.Report
         {
             Content cp = new Content();
 
-            Grid container = null;
-            container = new Grid();
+            Grid container = new Grid();
             cp.Children.Add(container);
 
             double height = 0;
@@ -368,7 +367,7 @@ namespace Eco.Report
                                     // The bound value holds stored rich text, which
                                     // FlowTextConverter turns into a FlowDocument; the binding is
                                     // one-way because the converter cannot convert back.
-                                    Binding binding2 = new Binding("[" + varName + "].Value") { Mode = BindingMode.OneWay, Converter = new FlowTextConverter() }; ;
+                                    Binding binding2 = new Binding("[" + varName + "].Value") { Mode = BindingMode.OneWay, Converter = new FlowTextConverter() };
                                     uc.SetBinding(FlowDocumentScrollViewer.DocumentProperty, binding2);
                                 }
                             }
@@ -377,7 +376,7 @@ namespace Eco.Report
                                 uc = new Image();
                                 if (useRealBinding)
                                 {
-                                    Binding binding2 = new Binding("[" + varName + "].Value") { Mode = BindingMode.OneWay, Converter = new ImageBlobConverter() }; ;
+                                    Binding binding2 = new Binding("[" + varName + "].Value") { Mode = BindingMode.OneWay, Converter = new ImageBlobConverter() };
                                     uc.SetBinding(Image.SourceProperty, binding2);
                                 }
                             }

@@ -22,10 +22,7 @@ using Eco.ObjectRepresentation;
 using Eco.Services;
 
 using Eco.Handles;
-using Eco.ObjectRepresentation;
-using Eco.Services;
 using Eco.ViewModel.Runtime;
-using Eco.ObjectRepresentation;
 using System.Collections;
 using System.Windows.Controls;
 
@@ -47,7 +44,7 @@ namespace Eco.ViewModel.WPF
  
         /// <summary>
         /// Every pass-through property below reads this one ViewModelContent. It is created with
-        /// the instance and no shown code replaces it, so the getters never see null.
+        /// the instance and nothing in this library replaces it, so the getters never see null.
         /// </summary>
         public ViewModelContent ViewModelContent
         {
@@ -64,7 +61,7 @@ namespace Eco.ViewModel.WPF
         {
             get
             {
-                return (_ViewModelContent as ViewModelContent).ViewModel;
+                return _ViewModelContent.ViewModel;
             }
         }
 
@@ -75,12 +72,12 @@ namespace Eco.ViewModel.WPF
         {
             get
             {
-                return (_ViewModelContent as ViewModelContent).Cursored;
+                return _ViewModelContent.Cursored;
             }
 
             set
             {
-                (_ViewModelContent as ViewModelContent).Cursored = value;
+                _ViewModelContent.Cursored = value;
             }
         }
 
@@ -91,12 +88,12 @@ namespace Eco.ViewModel.WPF
         {
             get
             {
-                return(_ViewModelContent as ViewModelContent).ViewModelName;
+                return _ViewModelContent.ViewModelName;
             }
 
             set
             {
-                (_ViewModelContent as ViewModelContent).ViewModelName = value;
+                _ViewModelContent.ViewModelName = value;
             }
         }
 
@@ -108,12 +105,12 @@ namespace Eco.ViewModel.WPF
         {
             get
             {
-                return (_ViewModelContent as ViewModelContent).EcoSpaceType;
+                return _ViewModelContent.EcoSpaceType;
             }
 
             set
             {
-                (_ViewModelContent as ViewModelContent).EcoSpaceType = value;
+                _ViewModelContent.EcoSpaceType = value;
             }
         }
 
@@ -126,7 +123,7 @@ namespace Eco.ViewModel.WPF
         {
             get
             {
-                return (_ViewModelContent as ViewModelContent).EcoSpace;
+                return _ViewModelContent.EcoSpace;
             }
         }
 
@@ -139,7 +136,7 @@ namespace Eco.ViewModel.WPF
         /// <param name="ecoSpace"></param>
         public void SetEcoSpace( Handles.EcoSpace ecoSpace)
         {
-            (_ViewModelContent as ViewModelContent).SetEcoSpace( ecoSpace);
+            _ViewModelContent.SetEcoSpace( ecoSpace);
         }
 
 
@@ -276,8 +273,8 @@ namespace Eco.ViewModel.WPF
                 if (!DesignerProperties.GetIsInDesignMode(this)) _list.Add(ddList);
 
 
-                if ((ViewModelContent as ViewModelContent).ViewModel != null
-                    && (ViewModelContent as ViewModelContent).ViewModel.AllViewModelClasses.Values.Count>0 )
+                if (ViewModelContent.ViewModel != null
+                    && ViewModelContent.ViewModel.AllViewModelClasses.Values.Count>0 )
                 {
                     Trace.WriteLine("ViewModelAvailable");
 
@@ -287,11 +284,11 @@ namespace Eco.ViewModel.WPF
                     // model class gets a slot, so 4 classes give 6 slots. Otherwise there are 3
                     // slots, and the third is only for the root view model class.
                     if(Cursored)
-                        arr= new PropertyDescriptor[(ViewModelContent as ViewModelContent).ViewModel.AllViewModelClasses.Values.Count+2];
+                        arr= new PropertyDescriptor[ViewModelContent.ViewModel.AllViewModelClasses.Values.Count+2];
                     else
                         arr = new PropertyDescriptor[3];
 
-                    (this.ViewModelContent as ViewModelContent).ViewModel.RootHandle.AddDefaultProperties = false;
+                    ViewModelContent.ViewModel.RootHandle.AddDefaultProperties = false;
 
                     // Each descriptor carries the handle itself, while the dictionary carries that
                     // handle's list under the same name, so column names and row members line up.
@@ -317,7 +314,7 @@ namespace Eco.ViewModel.WPF
                    if (Cursored)
                    {
                        // Fills slots 2 and up in the order given by AllViewModelClasses.Values.
-                       foreach (var vmc in (ViewModelContent as ViewModelContent).ViewModel.AllViewModelClasses.Values)
+                       foreach (var vmc in ViewModelContent.ViewModel.AllViewModelClasses.Values)
                        {
                            vc = vmc;
                            dpd = new DynamicPropertyDescriptor(typeof(BindableViewModel), vc.Name, typeof(ExpressionHandle), vc.Handle);
@@ -328,7 +325,7 @@ namespace Eco.ViewModel.WPF
                    }
                    else
                    {
-                       vc =(ViewModelContent as ViewModelContent).ViewModel.RootViewModelClass;
+                       vc =ViewModelContent.ViewModel.RootViewModelClass;
                        dpd = new DynamicPropertyDescriptor(typeof(BindableViewModel), vc.Name, typeof(ExpressionHandle), vc.Handle);
                        arr[i++]= dpd;
                        ddList.GetDict().Add(vc.Name, vc.Handle.GetList());
@@ -355,7 +352,7 @@ namespace Eco.ViewModel.WPF
         }
 
         /// <summary>
-        /// Returns the same fixed name for every accessor chain, and no shown code reads it.
+        /// Returns the same fixed name for every accessor chain, and nothing in this library reads it.
         /// </summary>
         string ITypedList.GetListName(PropertyDescriptor[] listAccessors)
         {
