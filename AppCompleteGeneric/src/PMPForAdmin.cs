@@ -24,13 +24,13 @@ namespace AppCompleteGeneric
                 _thePMPClient.EndpointConfigurationName = "AppCompleteGeneric.AppCompleteGenericPMPWCF";
                 if (!Common.ServerUsesSSL())
                     _thePMPClient.EndpointConfigurationName = "AppCompleteGeneric.AppCompleteGenericPMPWCF_nossl";
-                _thePMPClient.WCFFactoryCreated += new EventHandler<WCFFactoryCreatedArgs>(persistenceMapperClient1_WCFFactoryCreated);
+                _thePMPClient.WCFFactoryCreated += new EventHandler<WCFFactoryCreatedArgs>(_thePMPClient_WCFFactoryCreated);
                 this.PersistenceMapper = _thePMPClient;
 
                 this.EcoSpaceType = typeof(AppCompleteAdminEcoSpace);
             }
 
-            void persistenceMapperClient1_WCFFactoryCreated(object sender, WCFFactoryCreatedArgs e)
+            void _thePMPClient_WCFFactoryCreated(object sender, WCFFactoryCreatedArgs e)
             {
                 System.ServiceModel.Description.ClientCredentials cc = e.Factory.Endpoint.Behaviors.Find<System.ServiceModel.Description.ClientCredentials>();
 
@@ -47,7 +47,7 @@ namespace AppCompleteGeneric
             }
 
             /// <summary>
-            /// Returns a unique instance having properties and behaviors of the PersistanceMapperProvider1.
+            /// Returns a unique instance having properties and behaviors of PMPForAdmin.
             /// </summary>
             public static PMPForAdmin Instance
             {

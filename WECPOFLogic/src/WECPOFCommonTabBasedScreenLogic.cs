@@ -92,7 +92,7 @@ namespace WECPOFLogic {
                 viewModelUC.ViewModel.OnViewModelActionPopulate += new EventHandler<OnViewModelActionPopulateEventArgs>(ViewModel_OnViewModelActionPopulate);
                 viewModelUC.ViewModel.OnSelfVMSearch += new EventHandler<EventArgs>(ViewModel_OnSelfVMSearch);
             }
-            viewModelUC.OnDoubleClickInGrids += new EventHandler<OnDoubleClickInGridsArgs>(viewModelWPFUserControl1_OnDoubleClickInGrids);
+            viewModelUC.OnDoubleClickInGrids += new EventHandler<OnDoubleClickInGridsArgs>(viewModelUC_OnDoubleClickInGrids);
 
             if (_winEnv.MenuHandling != null && viewModelUC.ViewModel != null) {
                 _spawnedMenus.Add(new ContextMenu(), viewModelUC.ViewModel.RootViewModelClass);
@@ -828,7 +828,7 @@ namespace WECPOFLogic {
             }
         }
 
-        void viewModelWPFUserControl1_OnDoubleClickInGrids(object sender, OnDoubleClickInGridsArgs e) {
+        void viewModelUC_OnDoubleClickInGrids(object sender, OnDoubleClickInGridsArgs e) {
             EcoTaggedValues.WECPOFDoubleClickActionEnum eacaction = EcoTaggedValues.WECPOFDoubleClickAction.GetValue(e.ViewModelClass.TaggedValues);
             if (_WECPOFTabBasedScreen.IsModalState && eacaction == EcoTaggedValues.WECPOFDoubleClickActionEnum.LOAD_EDITOR_FOR_CURRENT) {
                 _WECPOFTabBasedScreen.DoModalOk();
